@@ -110,6 +110,73 @@ internal static class ComPortNative
 
 
 	/// <summary>
+	/// A read gives up this many milliseconds after it starts, or 50 ms after the last byte.
+	/// </summary>
+	internal const uint READ_TIMEOUT_MS = 250U;
+
+
+	/// <summary>
+	/// Opens \\.\portName for reading and writing, sets baud rate, 8 data bits, parity and stop bits
+	/// (Win32 codes), and read timeouts; the handle stays null when any step fails.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool Open(ComPort* port, string portName, int baudRate, int parity, int stopBits)
+	{
+		byte[] fileName = System.Text.Encoding.ASCII.GetBytes("\\\\.\\" + portName + "\0");
+		void* handle;
+		fixed (byte* name = fileName)
+		{
+			// GENERIC_READ | GENERIC_WRITE, no sharing, OPEN_EXISTING
+			handle = CreateFileA((sbyte*)name, 0xC0000000U, 0U, null, 3U, 0U, null);
+		}
+		// CreateFileA returns INVALID_HANDLE_VALUE (-1) when the port cannot be opened.
+		if (handle == (void*)(-1))
+		{
+			return false;
+		}
+		port->hComm = handle;
+
+		_DCB dcb = new _DCB();
+		dcb.DCBlength = (uint)sizeof(_DCB);
+		_COMMTIMEOUTS timeouts = new _COMMTIMEOUTS();
+		timeouts.ReadIntervalTimeout = 50U;
+		timeouts.ReadTotalTimeoutConstant = READ_TIMEOUT_MS;
+		timeouts.WriteTotalTimeoutConstant = READ_TIMEOUT_MS;
+		bool result = false;
+		if (GetCommState(handle, &dcb) != 0)
+		{
+			dcb.BaudRate = (uint)baudRate;
+			dcb.Flags = 1U;		// fBinary
+			dcb.ByteSize = 8;
+			dcb.Parity = (byte)parity;
+			dcb.StopBits = (byte)stopBits;
+			result = SetCommState(handle, &dcb) != 0 && SetCommTimeouts(handle, &timeouts) != 0;
+		}
+		if (!result)
+		{
+			Close(port);
+		}
+		return result;
+	}
+
+
+	/// <summary>
+	/// Writes all numBytesToWrite bytes in one blocking call; a short write counts as failure.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool Write(ComPort* port, byte* outputBuf, int numBytesToWrite)
+	{
+		uint numBytesWritten = 0U;
+		bool result = false;
+		if (numBytesToWrite > 0 && port->hComm != null && WriteFile(port->hComm, outputBuf, (uint)numBytesToWrite, &numBytesWritten, null) != 0 && numBytesWritten == (uint)numBytesToWrite)
+		{
+			result = true;
+		}
+		return result;
+	}
+
+
+	/// <summary>
 	/// Only checks that the handle is non-null; it does not query the device.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]

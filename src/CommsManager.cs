@@ -4,7 +4,6 @@ using System.Text;
 using WMComms.ZenleDorAsciiProtocol;
 using WMComms.APBinary;
 using WMComms.ModbusProtocol;
-using StarterEngine;
 
 namespace WMComms
 {
@@ -345,6 +344,9 @@ namespace WMComms
 
                 // Pass current product list
                 activeProtocol.SetProductList(this.winMasterProducts);
+
+                // Pass saved com port
+                activeProtocol.SetComPort(comPort);
 
                 // Installed event handlers for events raised by the new protocol variant
                 activeProtocol.NetworkStatusEvent += new NetworkStatusHandler(OnNetworkStatusEvent);

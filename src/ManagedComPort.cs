@@ -82,7 +82,7 @@ namespace WMComms
             //Close the port
             if (comPort != null)
             {
-                return COM_ClosePort(comPort);
+                return ComPortNative.Close(comPort);
             }
             else
             {
@@ -95,7 +95,7 @@ namespace WMComms
         {
             if (comPort != null)
             {
-                return COM_Write(comPort, data, dataLength);
+                return ComPortNative.Write(comPort, data, dataLength);
             }
             else
             {
@@ -107,7 +107,7 @@ namespace WMComms
         {
             if (comPort != null)
             {
-                return COM_IsPortOpen(comPort);
+                return ComPortNative.IsOpen(comPort);
             }
             else
             {

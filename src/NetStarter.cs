@@ -91,11 +91,13 @@ namespace WMComms
 			}
 		}
 
-        /// <summary>
-        /// State is write-only here: it can be recorded but never read back through this class.
-        /// </summary>
         public StarterStatus StarterState
 		{
+			get
+			{
+				return starterState;
+			}
+
             set
             {
                 starterState = value;

@@ -54,6 +54,10 @@ public partial class SimStarter
 
     public StarterStatus LastState
     {
+        get
+        {
+            return lastState;
+        }
         set
         {
             lastState = value;

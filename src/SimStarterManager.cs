@@ -1,13 +1,11 @@
-using IComms;
 using System;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using WMComms.CoreContinuom;
 using WMDatabase;
 
 namespace WMComms
 {
-    internal partial class SimStarterManager : IComms.IComms
+    internal partial class SimStarterManager : IComms
     {
         //********************************************************************
         //Member Variables

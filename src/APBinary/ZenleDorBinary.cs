@@ -4,7 +4,6 @@ namespace WMComms.APBinary
 	using System.Collections;
 	using System.Collections.Generic;
 	using System.Threading;
-	using StarterEngine;
 
 	internal partial class ZenleDorBinary : IComms
 	{
