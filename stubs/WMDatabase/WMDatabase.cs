@@ -19,6 +19,7 @@ namespace WMDatabase
     {
         public string Name { get; set; }
         public int Setting { get; set; }
+        public RegisteredParameterID? RegisteredID { get; set; }
     }
 
     public class ParamGroupRecord
