@@ -90,10 +90,17 @@ int ReadFile(void *handle, void *buffer, uint32_t count, uint32_t *read_count, v
         long long wait = deadline - now_ms();
         struct pollfd p = { port->fd, POLLIN, 0 };
         ssize_t n;
+        int ready;
 
         if (got > 0 && t->ReadIntervalTimeout > 0 && t->ReadIntervalTimeout < wait)
             wait = t->ReadIntervalTimeout;
-        if (wait <= 0 || poll(&p, 1, (int)wait) <= 0)
+        if (wait <= 0)
+            break;
+        /* Mono's signals (its garbage collector stops threads with them) interrupt the wait. */
+        ready = poll(&p, 1, (int)wait);
+        if (ready < 0 && errno == EINTR)
+            continue;
+        if (ready <= 0)
             break;
         n = read(port->fd, (char *)buffer + got, count - got);
         if (n < 0 && errno != EAGAIN && errno != EINTR)
