@@ -849,10 +849,10 @@ namespace WMComms.ModbusProtocol
         }
         else if (readBuffer[1] != txBuf[1])
         {
-          // A Modbus exception reply sets the top bit of the function code. Masking with 0x7F
-          // recovers the exception code, so a function 3 exception arrives as 0x83 and gives code
-          // 3 here. The text for each code below is this program's own wording.
-          byte errorCode = (byte)(readBuffer[1] & 0x7F);
+          // A Modbus exception reply sets the top bit of the function code (a function 3
+          // exception arrives as 0x83) and carries the exception code in the next byte. The text
+          // for each code below is this program's own wording.
+          byte errorCode = readBuffer[2];
           string errorMessage = "Modbus";
 
           switch (errorCode)

@@ -32,5 +32,6 @@ namespace WMDatabase
     public class ParameterSet
     {
         public ParamGroupRecord[] ParameterGroups { get; set; } = new ParamGroupRecord[0];
+        public int ParametersRevision { get; set; }
     }
 }

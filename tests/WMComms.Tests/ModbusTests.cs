@@ -1,0 +1,177 @@
+using System.Collections.Generic;
+using System.Linq;
+using WMComms;
+using WMDatabase;
+using Xunit;
+
+namespace WMComms.Tests
+{
+    public class ModbusTests
+    {
+        // Both inside the net search's range, 1 to 8.
+        private const int A = 3, B = 6;
+
+        private static Host Online(SerialLink link)
+        {
+            var host = new Host();
+            host.GoOnline("Modbus", link);
+            Assert.Equal(CommsMode.Online, Assert.Single(host.Network).Mode);
+            return host;
+        }
+
+        private static void Connect(Host host, params int[] addresses)
+        {
+            foreach (int address in addresses) host.Comms.PollStarter(host.Starter(address));
+            Assert.True(Pump.Until(() => addresses.All(a =>
+                Host.Snapshot(host.States).Any(s => s.Address == a && s.State == StarterStatus.Stopped)), 5000));
+        }
+
+        private static LiveDataEventArgs LastLive(Host host, int address) =>
+            Host.Snapshot(host.Live).LastOrDefault(l => l.Address == address);
+
+        private static void AwaitLive(Host host, int address, StarterStatus state)
+        {
+            Assert.True(Pump.Until(() => LastLive(host, address)?.StarterState == state, 5000),
+                $"starter {address} never reported {state}");
+        }
+
+        [Fact]
+        public void NetSearchReportsProgressAndFindsBothStarters()
+        {
+            using var link = new SerialLink("modbus", A.ToString(), B.ToString());
+            using var host = Online(link);
+
+            host.Comms.StartNetSearch();
+
+            Assert.True(Pump.Until(() => Host.Snapshot(host.Search).Any(s => s.SearchComplete), 10000));
+            NetSearchEventArgs[] search = Host.Snapshot(host.Search);
+            Assert.Equal(new[] { A, B }, search.Where(s => s.StarterFound).Select(s => s.Address));
+            Assert.All(search.Where(s => s.StarterFound), s =>
+            {
+                Assert.Equal(7, s.ProductCode);
+                Assert.Equal(s.Address % 4 + 1, s.ModelIndex);
+            });
+            int[] percents = search.Select(s => s.Percent).ToArray();
+            Assert.Equal(percents.OrderBy(p => p), percents);
+            Assert.Equal(100, percents.Last());
+        }
+
+        [Fact]
+        public void PolledStartersConnectGiveLiveDataAndGoOfflineWhenRemoved()
+        {
+            using var link = new SerialLink("modbus", A.ToString(), B.ToString());
+            using var host = Online(link);
+
+            Connect(host, A, B);
+            Assert.True(host.Comms.IsStarterOnline(A) && host.Comms.IsStarterOnline(B));
+            Assert.True(Pump.Until(() => LastLive(host, A) != null && LastLive(host, B) != null, 5000));
+            LiveDataEventArgs live = LastLive(host, A);
+            Assert.Equal(StarterStatus.Stopped, live.StarterState);
+            Assert.Equal(25, live.Temperature);
+            Assert.True(live.ModelNumberAvailable);
+
+            // The active starter has its own slot, every fifth idle pass, so it keeps being polled.
+            host.Comms.SetActiveStarter(A);
+            int before = Host.Snapshot(host.Live).Count(l => l.Address == A);
+            Assert.True(Pump.Until(() => Host.Snapshot(host.Live).Count(l => l.Address == A) >= before + 3, 5000));
+
+            host.Comms.RemoveNetStarter(A);
+            Assert.True(Pump.Until(() => Host.Snapshot(host.States).Any(s => s.Address == A && s.State == StarterStatus.Offline), 5000));
+            Assert.False(host.Comms.IsStarterOnline(A));
+            Assert.True(host.Comms.IsStarterOnline(B));
+        }
+
+        [Fact]
+        public void CommandsChangeTheStartersStatesSeenInLiveData()
+        {
+            using var link = new SerialLink("modbus", A.ToString(), B.ToString());
+            using var host = Online(link);
+            Connect(host, A, B);
+
+            host.Comms.SendGroupCommand(StarterCommand.Start, new List<int> { A, B });
+            AwaitLive(host, A, StarterStatus.Running);
+            AwaitLive(host, B, StarterStatus.Running);
+            Assert.Equal(10, LastLive(host, A).Current);
+            Assert.Equal(45, LastLive(host, A).Temperature);
+
+            host.Comms.SendCommand(StarterCommand.Stop, A);
+            host.Comms.SendCommand(StarterCommand.QuickStop, B);
+            AwaitLive(host, A, StarterStatus.Stopped);
+            AwaitLive(host, B, StarterStatus.Stopped);
+            Assert.Equal(0, LastLive(host, B).Current);
+
+            host.Comms.SendCommand(StarterCommand.Trip, A);
+            AwaitLive(host, A, StarterStatus.Tripped);
+            Assert.Equal(20, LastLive(host, A).TripCode);
+            Assert.Contains(Host.Snapshot(host.States), s => s.Address == A && s.State == StarterStatus.Tripped && s.TripCode == 20);
+
+            host.Comms.SendCommand(StarterCommand.Reset, A);
+            AwaitLive(host, A, StarterStatus.Stopped);
+            Assert.Equal(0, LastLive(host, A).TripCode);
+        }
+
+        [Fact]
+        public void ParameterSetsAndSingleParametersGoBothWays()
+        {
+            using var link = new SerialLink("modbus", A.ToString(), B.ToString());
+            using var host = Online(link);
+            Connect(host, A, B);
+
+            ParameterSet read = Download(host, A);
+            Assert.Equal(new[] { 10, 20, 30, 40, 50, 60 }, Settings(read));
+            Assert.Equal(new[] { 16, 33, 50, 66, 83, 100 }, Host.Snapshot(host.Downloads).Select(d => d.Percent));
+
+            host.Comms.UploadParameters(Host.Params(6, 101), A);
+            Assert.True(Pump.Until(() => Host.Snapshot(host.Uploads).Any(u => u.UploadComplete), 5000));
+            ParamUploadEventArgs[] uploads = Host.Snapshot(host.Uploads);
+            Assert.Equal(new[] { 16, 33, 50, 66, 83, 100 }, uploads.Select(u => u.Percent));
+            Assert.DoesNotContain(uploads, u => u.UploadError);
+            Assert.Equal(new[] { 101, 102, 103, 104, 105, 106 }, Settings(Download(host, A)));
+
+            host.Comms.UploadParameter(1, 77, "P2", B);
+            Assert.True(Pump.Until(() => host.SingleUploads.Count > 0, 5000));
+            ParamUploadEventArgs single = Assert.Single(Host.Snapshot(host.SingleUploads));
+            Assert.True(single.UploadComplete);
+            Assert.Equal(B, single.StarterAddress);
+            Assert.Equal("P2", single.ParameterName);
+            Assert.Equal(new[] { 10, 77, 30, 40, 50, 60 }, Settings(Download(host, B)));
+        }
+
+        [Fact]
+        public void ASilentStarterGoesOfflineAndAnExceptionReplyIsLoggedByItsCode()
+        {
+            using var link = new SerialLink("modbus", A.ToString(), B.ToString());
+            using var host = Online(link);
+            Connect(host, A, B);
+
+            link.Control("mute " + B);
+            Assert.True(Pump.Until(() => Host.Snapshot(host.States).Any(s => s.Address == B && s.State == StarterStatus.Offline), 10000));
+            Assert.False(host.Comms.IsStarterOnline(B));
+            Assert.True(host.Comms.IsStarterOnline(A));
+            Assert.Contains(Host.Snapshot(host.Network), n => n.Mode == CommsMode.Error && n.ErrorMessage == "Starter offline");
+
+            // The stand-in holds 20 parameters: a write to the 31st is refused with code 8.
+            host.Comms.UploadParameter(30, 5, "P31", A);
+            Assert.True(Pump.Until(() => host.SingleUploads.Count > 0, 5000));
+            Assert.True(Assert.Single(Host.Snapshot(host.SingleUploads)).UploadError);
+            Assert.Single(Host.Snapshot(host.Log), "Modbus illegal parameter write (8) error response");
+            Assert.True(host.Comms.IsStarterOnline(A));
+        }
+
+        private static ParameterSet Download(Host host, int address)
+        {
+            int seen = Host.Snapshot(host.Downloads).Count(d => d.DownloadComplete);
+            host.Comms.DownloadParameters(Host.Params(6), address, false);
+            Assert.True(Pump.Until(() => Host.Snapshot(host.Downloads).Count(d => d.DownloadComplete) > seen, 5000));
+            ParamDownloadEventArgs[] downloads = Host.Snapshot(host.Downloads);
+            Assert.DoesNotContain(downloads, d => d.DownloadError);
+            ParamDownloadEventArgs last = downloads.Last();
+            Assert.Equal(100, last.Percent);
+            Assert.Equal(address, last.StarterAddress);
+            return last.ParamSet;
+        }
+
+        private static int[] Settings(ParameterSet set) =>
+            set.ParameterGroups.SelectMany(g => g.ParameterList).Select(p => p.Setting).ToArray();
+    }
+}
