@@ -252,13 +252,16 @@ namespace WMComms.ModbusProtocol
     }
 
     /// <summary>
-    /// Reads state, trip code, current and temperature in one frame. A change of state is also
-    /// raised as a StateChangeEvent, so a starter that answers again comes back online.
+    /// The full poll of the active starter reads state, trip code, current and temperature in one
+    /// frame and always reports them; a round-robin poll reads state and trip code only and reports
+    /// them when the state changed, so live data comes fastest for the active starter. A change of
+    /// state is also raised as a StateChangeEvent, so a starter that answers again comes back online.
     /// </summary>
     private unsafe void ReadLiveData(NetStarter starter, bool groupPoll)
     {
       byte* txBuf = stackalloc byte[8];
-      int count = MODBUS_TEMPERATURE_REGISTER - MODBUS_STATE_REGISTER + 1;
+      int lastRegister = groupPoll ? MODBUS_TRIP_CODE_REGISTER : MODBUS_TEMPERATURE_REGISTER;
+      int count = lastRegister - MODBUS_STATE_REGISTER + 1;
       byte* rxBuf = stackalloc byte[5 + 2 * count];
 
       // In the round-robin an offline starter gets one try, so it holds up the others for one
@@ -278,15 +281,21 @@ namespace WMComms.ModbusProtocol
         starter.StarterState = state;
         starter.TripCode = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_TRIP_CODE_REGISTER);
 
-        LiveDataEventArgs args = new LiveDataEventArgs();
-        args.Address = starter.Address;
-        args.StarterState = state;
-        args.StateChanged = stateChanged;
-        args.Current = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_CURRENT_REGISTER);
-        args.Temperature = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_TEMPERATURE_REGISTER);
-        args.TripCode = starter.TripCode;
-        args.ModelNumberAvailable = starter.ModelNumAvailable;
-        raise_LiveDataEvent(this, args);
+        if (!groupPoll || stateChanged)
+        {
+          LiveDataEventArgs args = new LiveDataEventArgs();
+          args.Address = starter.Address;
+          args.StarterState = state;
+          args.StateChanged = stateChanged;
+          if (!groupPoll)
+          {
+            args.Current = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_CURRENT_REGISTER);
+            args.Temperature = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_TEMPERATURE_REGISTER);
+          }
+          args.TripCode = starter.TripCode;
+          args.ModelNumberAvailable = starter.ModelNumAvailable;
+          raise_LiveDataEvent(this, args);
+        }
 
         if (stateChanged)
         {

@@ -1,3 +1,4 @@
+using System.Linq;
 using WMComms;
 using Xunit;
 
@@ -19,6 +20,36 @@ namespace WMComms.Tests
                 Assert.False(comms.IsStarterOnline(20));
             }
             comms.Shutdown();
+        }
+
+        [Fact]
+        public void DisableCommsTakesSimulatedStartersOffAndEnableCommsBringsThemBack()
+        {
+            using var host = new Host();
+            host.Comms.SetMode(CommsMode.Offline);
+            host.Comms.PollStarter(host.Starter(1));
+            Assert.True(Pump.Until(() => Host.Snapshot(host.States).Any(e => e.State == StarterStatus.starter_flying), 5000));
+
+            host.Comms.DisableComms();
+            Assert.Equal(StarterStatus.starter_off, Host.Snapshot(host.States).Last().State);
+            int seen = Host.Snapshot(host.States).Length;
+            host.Comms.EnableComms();
+            Assert.True(Pump.Until(() => Host.Snapshot(host.States).Skip(seen).Any(e => e.State == StarterStatus.starter_flying), 5000));
+        }
+
+        [Fact]
+        public void DisableCommsClosesTheSerialPortAndTheNetworkGoesOffline()
+        {
+            using var link = new SerialLink("modbus", "3");
+            using var host = new Host();
+            host.GoOnline("Modbus", link);
+            host.Comms.PollStarter(host.Starter(3));
+            Assert.True(Pump.Until(() => host.Comms.IsStarterOnline(3), 5000));
+
+            host.Comms.DisableComms();
+            Assert.True(Pump.Until(() => Host.Snapshot(host.Network).Any(e =>
+                e.Mode == CommsMode.Offline && e.ErrorMessage == link.PortName + " has been closed or has an error"), 5000));
+            Assert.False(host.Comms.IsStarterOnline(3));
         }
     }
 }

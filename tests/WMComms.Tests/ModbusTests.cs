@@ -64,16 +64,19 @@ namespace WMComms.Tests
 
             Connect(host, A, B);
             Assert.True(host.Comms.IsStarterOnline(A) && host.Comms.IsStarterOnline(B));
-            Assert.True(Pump.Until(() => LastLive(host, A) != null && LastLive(host, B) != null, 5000));
+
+            // The active starter's full poll reports every time; the round-robin reports the
+            // other starter only when its state changes.
+            host.Comms.SetActiveStarter(A);
+            int from = Host.Snapshot(host.Live).Length;
+            Assert.True(Pump.Until(() => Host.Snapshot(host.Live).Skip(from).Count(l => l.Address == A) >= 3, 5000));
+            Assert.DoesNotContain(Host.Snapshot(host.Live).Skip(from), l => l.Address == B);
             LiveDataEventArgs live = LastLive(host, A);
             Assert.Equal(StarterStatus.Stopped, live.StarterState);
             Assert.Equal(25, live.Temperature);
             Assert.True(live.ModelNumberAvailable);
-
-            // The active starter has its own slot, every fifth idle pass, so it keeps being polled.
-            host.Comms.SetActiveStarter(A);
-            int before = Host.Snapshot(host.Live).Count(l => l.Address == A);
-            Assert.True(Pump.Until(() => Host.Snapshot(host.Live).Count(l => l.Address == A) >= before + 3, 5000));
+            host.Comms.SendCommand(StarterCommand.Start, B);
+            AwaitLive(host, B, StarterStatus.Running);
 
             host.Comms.RemoveNetStarter(A);
             Assert.True(Pump.Until(() => Host.Snapshot(host.States).Any(s => s.Address == A && s.State == StarterStatus.Offline), 5000));
@@ -88,10 +91,11 @@ namespace WMComms.Tests
             using var host = Online(link);
             Connect(host, A, B);
 
+            host.Comms.SetActiveStarter(A);
             host.Comms.SendGroupCommand(StarterCommand.Start, new List<int> { A, B });
             AwaitLive(host, A, StarterStatus.Running);
             AwaitLive(host, B, StarterStatus.Running);
-            Assert.Equal(10, LastLive(host, A).Current);
+            Assert.True(Pump.Until(() => LastLive(host, A).Current == 10, 5000));
             Assert.Equal(45, LastLive(host, A).Temperature);
 
             host.Comms.SendCommand(StarterCommand.Stop, A);
