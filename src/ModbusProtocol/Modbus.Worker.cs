@@ -18,10 +18,14 @@
 //   5      temperature
 //   6      product code
 //   7      model
-//   100+i  parameter i: position i in GetParameterRecordList's list, and UploadParameter's index
+//   8      parameters revision
+//   100+i  parameter i: position i in GetParameterRecordList's list, and UploadParameter's index.
+//          A six-wire starter holds its FLC parameters as phase current, the host's set as line
+//          current (line = phase x sqrt 3).
 //
-// Live data reads registers 2-5 and a connect 2-7; the net search reads 6-7 once at each address
+// Live data reads registers 2-5 and a connect 2-8; the net search reads 6-7 once at each address
 // from 1 to MODBUS_MAX_SEARCH_ADDRESS; set transfers read or write one parameter per frame.
+using System;
 using System.Collections.Generic;
 using WMDatabase;
 
@@ -69,18 +73,29 @@ namespace WMComms.ModbusProtocol
     }
 
     /// <summary>
-    /// Reads the status block up to the model in one frame. A starter that does not answer is
-    /// reported Offline and is not listed.
+    /// Reads the status block up to the parameters revision in one frame. A starter that does not
+    /// answer, or whose revision does not fit the host's set, is reported Offline and is not listed.
     /// </summary>
     private unsafe void ConnectToStarter(ConnectRequest request)
     {
       byte* txBuf = stackalloc byte[8];
-      int count = MODBUS_MODEL_REGISTER - MODBUS_STATE_REGISTER + 1;
+      int count = MODBUS_PARAM_REVISION_REGISTER - MODBUS_STATE_REGISTER + 1;
       byte* rxBuf = stackalloc byte[5 + 2 * count];
 
       BuildRequestMessage(txBuf, request.Address, MODBUS_STATE_REGISTER, count);
 
-      if (SendWithRetries(txBuf, rxBuf, 5 + 2 * count, MAX_MESSAGE_RETRIES))
+      if (!SendWithRetries(txBuf, rxBuf, 5 + 2 * count, MAX_MESSAGE_RETRIES))
+      {
+        OnStarterOffline(request.Address);
+      }
+      else if (RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_PARAM_REVISION_REGISTER) != request.ParamSet.ParametersRevision
+        && !ignoreParamRevision && !request.IgnoreDetectedParamRev)
+      {
+        // The host's parameter set does not fit this starter, so it is not connected.
+        OnCommsError("Parameter revision mismatch", CommsErrorType.StarterError, CommsErrorOutput.LOGGING, false);
+        OnStarterOffline(request.Address);
+      }
+      else
       {
         int productCode = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_PRODUCT_CODE_REGISTER);
         int model = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_MODEL_REGISTER);
@@ -90,10 +105,6 @@ namespace WMComms.ModbusProtocol
         starter.ModelNumAvailable = true;
         netStarters.Add(starter);
         FireStateChangeEvent(starter.Address, starter.StarterState, starter.TripCode, starter.ModelNumAvailable);
-      }
-      else
-      {
-        OnStarterOffline(request.Address);
       }
     }
 
@@ -126,12 +137,18 @@ namespace WMComms.ModbusProtocol
       byte* txBuf = stackalloc byte[8];
       byte* rxBuf = stackalloc byte[8];
       List<ParameterRecord> parameters = GetParameterRecordList(paramSet, address);
+      bool ok = true;
 
-      for (int i = 0; i < parameters.Count && paramUploadActive; i++)
+      for (int i = 0; i < parameters.Count && paramUploadActive && ok; i++)
       {
         ParamUploadEventArgs args = new ParamUploadEventArgs(address);
         args.ParameterName = parameters[i].Name;
-        BuildWriteMessage(txBuf, address, MODBUS_PARAMETER_REGISTER + i, parameters[i].Setting);
+        int value = parameters[i].Setting;
+        if (sixWireFlcParameters != null && sixWireFlcParameters.Contains(parameters[i]))
+        {
+          value = (int)Math.Round(value / SIX_WIRE_FLC_FACTOR);
+        }
+        BuildWriteMessage(txBuf, address, MODBUS_PARAMETER_REGISTER + i, value);
 
         if (SendWithRetries(txBuf, rxBuf, 8, MAX_MESSAGE_RETRIES))
         {
@@ -141,13 +158,11 @@ namespace WMComms.ModbusProtocol
         else
         {
           args.UploadError = true;
-          paramUploadActive = false;
+          ok = false;
         }
 
         raise_ParameterUploadEvent(this, args);
       }
-
-      paramUploadActive = false;
     }
 
     /// <summary>
@@ -159,8 +174,9 @@ namespace WMComms.ModbusProtocol
       byte* txBuf = stackalloc byte[8];
       byte* rxBuf = stackalloc byte[7];
       List<ParameterRecord> parameters = GetParameterRecordList(paramSet, address);
+      bool ok = true;
 
-      for (int i = 0; i < parameters.Count && paramDownloadActive; i++)
+      for (int i = 0; i < parameters.Count && paramDownloadActive && ok; i++)
       {
         ParamDownloadEventArgs args = new ParamDownloadEventArgs(address);
         args.ParameterName = parameters[i].Name;
@@ -169,6 +185,10 @@ namespace WMComms.ModbusProtocol
         if (SendWithRetries(txBuf, rxBuf, 7, MAX_MESSAGE_RETRIES))
         {
           parameters[i].Setting = RegisterValue(rxBuf, MODBUS_PARAMETER_REGISTER + i, MODBUS_PARAMETER_REGISTER + i);
+          if (sixWireFlcParameters != null && sixWireFlcParameters.Contains(parameters[i]))
+          {
+            parameters[i].Setting = (int)Math.Round(parameters[i].Setting * SIX_WIRE_FLC_FACTOR);
+          }
           args.ParameterValue = parameters[i].Setting;
           args.Percent = (i + 1) * 100 / parameters.Count;
 
@@ -181,13 +201,11 @@ namespace WMComms.ModbusProtocol
         else
         {
           args.DownloadError = true;
-          paramDownloadActive = false;
+          ok = false;
         }
 
         raise_ParameterDownloadEvent(this, args);
       }
-
-      paramDownloadActive = false;
     }
 
     /// <summary>
@@ -253,9 +271,9 @@ namespace WMComms.ModbusProtocol
 
     /// <summary>
     /// The full poll of the active starter reads state, trip code, current and temperature in one
-    /// frame and always reports them; a round-robin poll reads state and trip code only and reports
-    /// them when the state changed, so live data comes fastest for the active starter. A change of
-    /// state is also raised as a StateChangeEvent, so a starter that answers again comes back online.
+    /// frame and always reports them as live data; a round-robin poll reads state and trip code
+    /// only. Either raises a change of state as a StateChangeEvent, so a starter that answers again
+    /// comes back online.
     /// </summary>
     private unsafe void ReadLiveData(NetStarter starter, bool groupPoll)
     {
@@ -281,17 +299,14 @@ namespace WMComms.ModbusProtocol
         starter.StarterState = state;
         starter.TripCode = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_TRIP_CODE_REGISTER);
 
-        if (!groupPoll || stateChanged)
+        if (!groupPoll)
         {
           LiveDataEventArgs args = new LiveDataEventArgs();
           args.Address = starter.Address;
           args.StarterState = state;
           args.StateChanged = stateChanged;
-          if (!groupPoll)
-          {
-            args.Current = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_CURRENT_REGISTER);
-            args.Temperature = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_TEMPERATURE_REGISTER);
-          }
+          args.Current = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_CURRENT_REGISTER);
+          args.Temperature = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_TEMPERATURE_REGISTER);
           args.TripCode = starter.TripCode;
           args.ModelNumberAvailable = starter.ModelNumAvailable;
           raise_LiveDataEvent(this, args);
@@ -368,8 +383,12 @@ namespace WMComms.ModbusProtocol
 
     public static int MODBUS_MODEL_REGISTER = 7;
 
+    public static int MODBUS_PARAM_REVISION_REGISTER = 8;
+
     public static int MODBUS_PARAMETER_REGISTER = 100;
 
     public static int MODBUS_MAX_SEARCH_ADDRESS = 8;
+
+    private static double SIX_WIRE_FLC_FACTOR = Math.Sqrt(3);
   }
 }

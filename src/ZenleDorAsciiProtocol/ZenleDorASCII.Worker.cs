@@ -207,7 +207,6 @@ namespace WMComms.ZenleDorAsciiProtocol
                 e.UploadComplete = true;
                 raise_ParameterUploadEvent(this, e);
             }
-            paramUploadActive = false;
         }
 
         /// <summary>
@@ -256,7 +255,6 @@ namespace WMComms.ZenleDorAsciiProtocol
                 e.ParamSet = paramSet;
                 raise_ParameterDownloadEvent(this, e);
             }
-            paramDownloadActive = false;
         }
 
         /// <summary>
@@ -310,7 +308,7 @@ namespace WMComms.ZenleDorAsciiProtocol
 
         /// <summary>
         /// Polls a starter. The full poll of the active starter always reports live data; a group
-        /// poll reads the state only and reports it only when it changed.
+        /// poll reads the state only and reports a change of state through StateChangeEvent alone.
         /// </summary>
         /// <param name="starter">The starter to poll.</param>
         /// <param name="groupPoll">True for a round-robin poll of the network.</param>
@@ -368,7 +366,7 @@ namespace WMComms.ZenleDorAsciiProtocol
             starter.StarterState = state;
             starter.TripCode = tripCode;
 
-            if (!groupPoll || stateChanged)
+            if (!groupPoll)
             {
                 e = new LiveDataEventArgs();
                 e.Address = starter.Address;

@@ -76,6 +76,7 @@ namespace StarterDevice
                 case 5: return starter.Temperature;
                 case 6: return Starter.ProductCode;
                 case 7: return starter.Model;
+                case 8: return starter.ParamRevision;
             }
             int index = register - ParameterRegister;
             if (index >= 0 && index < starter.Parameters.Length) return starter.Parameters[index];

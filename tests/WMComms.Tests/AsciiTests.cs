@@ -33,16 +33,19 @@ namespace WMComms.Tests
         private static int[] Settings(ParameterSet set) =>
             set.ParameterGroups.SelectMany(g => g.ParameterList).Select(p => p.Setting).ToArray();
 
-        // Polls the starters and waits until live data has given each its state.
+        // Polls the starters and waits until the network poll has given each its state.
         private static void Connect(Host host, params int[] addresses)
         {
             foreach (int a in addresses) host.Comms.PollStarter(host.Starter(a, Set(6)));
             Assert.True(Pump.Until(() => addresses.All(a =>
-                Host.Snapshot(host.Live).Any(e => e.Address == a && e.StarterState == StarterStatus.Stopped)), 10000));
+                Host.Snapshot(host.States).Any(e => e.Address == a && e.State == StarterStatus.Stopped)), 10000));
         }
 
         private static bool LiveState(Host host, int from, int address, StarterStatus state) =>
             Pump.Until(() => Host.Snapshot(host.Live).Skip(from).Any(e => e.Address == address && e.StarterState == state), 10000);
+
+        private static bool StateChange(Host host, int from, int address, StarterStatus state) =>
+            Pump.Until(() => Host.Snapshot(host.States).Skip(from).Any(e => e.Address == address && e.State == state), 10000);
 
         [Fact]
         public void NetSearchFindsBothStartersAndCancelEndsItEarly()
@@ -87,9 +90,13 @@ namespace WMComms.Tests
                 host.Comms.SetActiveStarter(3);
                 int from = Host.Snapshot(host.Live).Length;
                 Assert.True(Pump.Until(() => Host.Snapshot(host.Live).Skip(from).Count(e => e.Address == 3) >= 4, 10000));
-                LiveDataEventArgs[] live = Host.Snapshot(host.Live).Skip(from).ToArray();
-                Assert.True(live.Count(e => e.Address == 5) < live.Count(e => e.Address == 3));
-                Assert.All(live.Where(e => e.Address == 3), e => Assert.Equal(25, e.Temperature));
+                Assert.All(Host.Snapshot(host.Live).Skip(from), e => Assert.Equal(25, e.Temperature));
+
+                // The starter that is not active reports a change of state, and no live data.
+                int states = Host.Snapshot(host.States).Length;
+                host.Comms.SendCommand(StarterCommand.Start, 5);
+                Assert.True(StateChange(host, states, 5, StarterStatus.Running));
+                Assert.DoesNotContain(Host.Snapshot(host.Live), e => e.Address == 5);
 
                 host.Comms.RemoveNetStarter(5);
                 Assert.True(Pump.Until(() => Host.Snapshot(host.States).Any(e => e.Address == 5 && e.State == StarterStatus.Offline), 5000));
@@ -117,12 +124,13 @@ namespace WMComms.Tests
                 Assert.True(LiveState(host, from, 3, StarterStatus.Stopped));
 
                 from = Host.Snapshot(host.Live).Length;
+                int states = Host.Snapshot(host.States).Length;
                 host.Comms.SendGroupCommand(StarterCommand.Start, new List<int> { 3, 5 });
                 Assert.True(LiveState(host, from, 3, StarterStatus.Running));
-                Assert.True(LiveState(host, from, 5, StarterStatus.Running));
+                Assert.True(StateChange(host, states, 5, StarterStatus.Running));
 
                 host.Comms.SendCommand(StarterCommand.QuickStop, 5);
-                Assert.True(LiveState(host, from, 5, StarterStatus.Stopped));
+                Assert.True(StateChange(host, states, 5, StarterStatus.Stopped));
 
                 host.Comms.SendCommand(StarterCommand.Trip, 3);
                 Assert.True(LiveState(host, from, 3, StarterStatus.Tripped));
@@ -148,16 +156,23 @@ namespace WMComms.Tests
                 Assert.Equal(new[] { 16, 33, 50, 66, 83, 100, 100 }, down.Select(e => e.Percent));
                 Assert.Equal(new[] { 10, 20, 30, 40, 50, 60 }, Settings(down.Last().ParamSet));
 
+                // Set transfers queued back to back run in turn, each with its own events.
                 host.Comms.UploadParameters(Set(6, 101), 5);
-                Assert.True(Pump.Until(() => Host.Snapshot(host.Uploads).Any(e => e.UploadComplete), 10000));
-                Assert.Equal(6, Host.Snapshot(host.Uploads).Count(e => !e.UploadComplete && e.Percent > 0));
+                host.Comms.UploadParameters(Set(6, 201), 3);
+                Assert.True(Pump.Until(() => Host.Snapshot(host.Uploads).Count(e => e.UploadComplete) == 2, 10000));
+                Assert.Equal(new[] { 5, 3 }, Host.Snapshot(host.Uploads).Where(e => e.UploadComplete).Select(e => e.StarterAddress));
+                Assert.Equal(12, Host.Snapshot(host.Uploads).Count(e => !e.UploadComplete && e.Percent > 0));
                 host.Comms.UploadParameter(2, 555, "P3", 5);
                 Assert.True(Pump.Until(() => Host.Snapshot(host.SingleUploads).Any(e => e.UploadComplete && e.ParameterName == "P3"), 10000));
 
                 int from = Host.Snapshot(host.Downloads).Length;
                 host.Comms.DownloadParameters(Set(6), 5, false);
-                Assert.True(Pump.Until(() => Host.Snapshot(host.Downloads).Skip(from).Any(e => e.DownloadComplete), 10000));
-                Assert.Equal(new[] { 101, 102, 555, 104, 105, 106 }, Settings(Host.Snapshot(host.Downloads).Last().ParamSet));
+                host.Comms.DownloadParameters(Set(6), 3, false);
+                Assert.True(Pump.Until(() => Host.Snapshot(host.Downloads).Skip(from).Count(e => e.DownloadComplete) == 2, 10000));
+                ParamDownloadEventArgs[] done = Host.Snapshot(host.Downloads).Skip(from).Where(e => e.DownloadComplete).ToArray();
+                Assert.Equal(new[] { 5, 3 }, done.Select(e => e.StarterAddress));
+                Assert.Equal(new[] { 101, 102, 555, 104, 105, 106 }, Settings(done[0].ParamSet));
+                Assert.Equal(new[] { 201, 202, 203, 204, 205, 206 }, Settings(done[1].ParamSet));
 
                 // Cancelled on the first progress report, each transfer stops after one parameter.
                 host.Comms.ParameterDownloadEvent += (s, e) => host.Comms.CancelParamDownload();

@@ -35,6 +35,12 @@ namespace WMComms.Tests
                 $"starter {address} never reported {state}");
         }
 
+        private static void AwaitState(Host host, int address, StarterStatus state)
+        {
+            Assert.True(Pump.Until(() => Host.Snapshot(host.States).LastOrDefault(s => s.Address == address)?.State == state, 5000),
+                $"starter {address} never changed to {state}");
+        }
+
         [Fact]
         public void NetSearchReportsProgressAndFindsBothStarters()
         {
@@ -76,7 +82,7 @@ namespace WMComms.Tests
             Assert.Equal(25, live.Temperature);
             Assert.True(live.ModelNumberAvailable);
             host.Comms.SendCommand(StarterCommand.Start, B);
-            AwaitLive(host, B, StarterStatus.Running);
+            AwaitState(host, B, StarterStatus.Running);
 
             host.Comms.RemoveNetStarter(A);
             Assert.True(Pump.Until(() => Host.Snapshot(host.States).Any(s => s.Address == A && s.State == StarterStatus.Offline), 5000));
@@ -94,15 +100,16 @@ namespace WMComms.Tests
             host.Comms.SetActiveStarter(A);
             host.Comms.SendGroupCommand(StarterCommand.Start, new List<int> { A, B });
             AwaitLive(host, A, StarterStatus.Running);
-            AwaitLive(host, B, StarterStatus.Running);
+            AwaitState(host, B, StarterStatus.Running);
             Assert.True(Pump.Until(() => LastLive(host, A).Current == 10, 5000));
             Assert.Equal(45, LastLive(host, A).Temperature);
 
             host.Comms.SendCommand(StarterCommand.Stop, A);
             host.Comms.SendCommand(StarterCommand.QuickStop, B);
             AwaitLive(host, A, StarterStatus.Stopped);
-            AwaitLive(host, B, StarterStatus.Stopped);
-            Assert.Equal(0, LastLive(host, B).Current);
+            AwaitState(host, B, StarterStatus.Stopped);
+            // The starter that is not active reports its states only, with no live data.
+            Assert.DoesNotContain(Host.Snapshot(host.Live), l => l.Address == B);
 
             host.Comms.SendCommand(StarterCommand.Trip, A);
             AwaitLive(host, A, StarterStatus.Tripped);
@@ -125,12 +132,14 @@ namespace WMComms.Tests
             Assert.Equal(new[] { 10, 20, 30, 40, 50, 60 }, Settings(read));
             Assert.Equal(new[] { 16, 33, 50, 66, 83, 100 }, Host.Snapshot(host.Downloads).Select(d => d.Percent));
 
+            // Set transfers queued back to back run in turn, each with its own events.
             host.Comms.UploadParameters(Host.Params(6, 101), A);
-            Assert.True(Pump.Until(() => Host.Snapshot(host.Uploads).Any(u => u.UploadComplete), 5000));
+            host.Comms.UploadParameters(Host.Params(6, 201), B);
+            Assert.True(Pump.Until(() => Host.Snapshot(host.Uploads).Count(u => u.UploadComplete) == 2, 5000));
             ParamUploadEventArgs[] uploads = Host.Snapshot(host.Uploads);
-            Assert.Equal(new[] { 16, 33, 50, 66, 83, 100 }, uploads.Select(u => u.Percent));
             Assert.DoesNotContain(uploads, u => u.UploadError);
-            Assert.Equal(new[] { 101, 102, 103, 104, 105, 106 }, Settings(Download(host, A)));
+            foreach (int address in new[] { A, B })
+                Assert.Equal(new[] { 16, 33, 50, 66, 83, 100 }, uploads.Where(u => u.StarterAddress == address).Select(u => u.Percent));
 
             host.Comms.UploadParameter(1, 77, "P2", B);
             Assert.True(Pump.Until(() => host.SingleUploads.Count > 0, 5000));
@@ -138,7 +147,49 @@ namespace WMComms.Tests
             Assert.True(single.UploadComplete);
             Assert.Equal(B, single.StarterAddress);
             Assert.Equal("P2", single.ParameterName);
-            Assert.Equal(new[] { 10, 77, 30, 40, 50, 60 }, Settings(Download(host, B)));
+
+            int from = Host.Snapshot(host.Downloads).Length;
+            host.Comms.DownloadParameters(Host.Params(6), A, false);
+            host.Comms.DownloadParameters(Host.Params(6), B, false);
+            Assert.True(Pump.Until(() => Host.Snapshot(host.Downloads).Skip(from).Count(d => d.DownloadComplete) == 2, 5000));
+            ParamDownloadEventArgs[] done = Host.Snapshot(host.Downloads).Skip(from).Where(d => d.DownloadComplete).ToArray();
+            Assert.Equal(new[] { A, B }, done.Select(d => d.StarterAddress));
+            Assert.Equal(new[] { 101, 102, 103, 104, 105, 106 }, Settings(done[0].ParamSet));
+            Assert.Equal(new[] { 201, 77, 203, 204, 205, 206 }, Settings(done[1].ParamSet));
+        }
+
+        [Fact]
+        public void SixWireFlcParametersAreConvertedBothWaysUntilSixWireIsOff()
+        {
+            using var link = new SerialLink("modbus", A.ToString(), B.ToString());
+            using var host = Online(link);
+            NetStarterInfo starter = host.Starter(A);
+            starter.SixWireConnection = true;
+            host.Comms.PollStarter(starter);
+            Assert.True(Pump.Until(() => host.Comms.IsStarterOnline(A), 5000));
+
+            // P5, the second of the second group, is an FLC parameter: the starter's 50 reads as 87.
+            Assert.Equal(new[] { 10, 20, 30, 40, 87, 60 }, Settings(Download(host, A, Flc(Host.Params(6)))));
+
+            // Its 104 is written as 60 (104 / sqrt 3), read back as it is once six-wire is off.
+            host.Comms.UploadParameters(Flc(Host.Params(6, 100)), A);
+            Assert.True(Pump.Until(() => Host.Snapshot(host.Uploads).Any(u => u.UploadComplete), 5000));
+            host.Comms.UpdateSixWireFlag(A, false);
+            Assert.Equal(new[] { 100, 101, 102, 103, 60, 105 }, Settings(Download(host, A, Flc(Host.Params(6)))));
+        }
+
+        [Fact]
+        public void AStarterOfAnotherParametersRevisionIsRefusedUnlessOverridden()
+        {
+            using var link = new SerialLink("modbus", A.ToString(), B.ToString(), "--revision", "2");
+            using var host = Online(link);
+
+            host.Comms.PollStarter(host.Starter(A));
+            host.Comms.PollStarter(host.Starter(B, null, true));
+            Assert.True(Pump.Until(() => host.Comms.IsStarterOnline(B), 5000));
+            Assert.False(host.Comms.IsStarterOnline(A));
+            Assert.Contains(Host.Snapshot(host.States), s => s.Address == A && s.State == StarterStatus.Offline);
+            Assert.Contains(Host.Snapshot(host.Network), n => n.Mode == CommsMode.Error && n.ErrorMessage == "Parameter revision mismatch");
         }
 
         [Fact]
@@ -162,10 +213,10 @@ namespace WMComms.Tests
             Assert.True(host.Comms.IsStarterOnline(A));
         }
 
-        private static ParameterSet Download(Host host, int address)
+        private static ParameterSet Download(Host host, int address, ParameterSet set = null)
         {
             int seen = Host.Snapshot(host.Downloads).Count(d => d.DownloadComplete);
-            host.Comms.DownloadParameters(Host.Params(6), address, false);
+            host.Comms.DownloadParameters(set ?? Host.Params(6), address, false);
             Assert.True(Pump.Until(() => Host.Snapshot(host.Downloads).Count(d => d.DownloadComplete) > seen, 5000));
             ParamDownloadEventArgs[] downloads = Host.Snapshot(host.Downloads);
             Assert.DoesNotContain(downloads, d => d.DownloadError);
@@ -173,6 +224,13 @@ namespace WMComms.Tests
             Assert.Equal(100, last.Percent);
             Assert.Equal(address, last.StarterAddress);
             return last.ParamSet;
+        }
+
+        private static ParameterSet Flc(ParameterSet set)
+        {
+            set.ParameterGroups[1].ContainsFLC = true;
+            set.ParameterGroups[1].FLCIndexList = new[] { 1 };
+            return set;
         }
 
         private static int[] Settings(ParameterSet set) =>

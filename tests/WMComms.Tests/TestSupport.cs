@@ -164,7 +164,10 @@ namespace WMComms.Tests
             ParamSet = set ?? Params(6), OverrideDetectedParamRev = overrideRevision,
         };
 
-        /// <summary>A parameter set of count parameters in two groups, named P1... with Setting 0.</summary>
+        /// <summary>
+        /// A parameter set of count parameters in two groups, named P1... with Setting 0, at the
+        /// device stand-in's parameters revision, 1.
+        /// </summary>
         public static ParameterSet Params(int count, int first = 0)
         {
             var records = new ParameterRecord[count];
@@ -172,6 +175,7 @@ namespace WMComms.Tests
             int half = count / 2;
             return new ParameterSet
             {
+                ParametersRevision = 1,
                 ParameterGroups = new[]
                 {
                     new ParamGroupRecord { ParameterList = records.Take(half).ToArray() },
