@@ -75,7 +75,6 @@ internal static class ComPortNative
 		{
 			CloseHandle(port->hComm);
 		}
-		delete(port->hComm);
 		// Nulling the handle makes IsOpen report closed and keeps Read from using a handle that
 		// has already been closed.
 		port->hComm = null;

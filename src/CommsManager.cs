@@ -40,6 +40,12 @@ namespace WMComms
         /// </summary>
         private LogMessageDelegate logMessageDelegate;
         private GetMessageDelegate getMessageDelegate;
+        /// <summary>
+        /// The protocol, and its name, that SetMode(Offline) replaced with the simulator; Online
+        /// and Unpowered make it active again.
+        /// </summary>
+        private IComms onlineProtocol;
+        private string onlineProtocolName;
 
         // flag to indicate if simulated protocol active
         private bool simStarterActive;
@@ -85,6 +91,13 @@ namespace WMComms
             // Start the simulation protocol
             if (mode == CommsMode.Offline)
             {
+                // The protocol in use, if any, is kept for Online and Unpowered to restore.
+                if (activeProtocolName != "SimStarter")
+                {
+                    onlineProtocol = activeProtocol;
+                    onlineProtocolName = activeProtocolName;
+                }
+
                 // Offline always ends with the simulator active: an existing non-simulator
                 // protocol is swapped out, and a missing one is created. If the simulator is
                 // already active, nothing is rebuilt.
@@ -112,29 +125,36 @@ namespace WMComms
             // If returning to online mode, need to restore normal protocol
             else if (mode == CommsMode.Online)
             {
-                // While simulating, Online goes to the simulator instance itself, because
-                // SetProtocol replaced the earlier protocol; the result stays false on this path
-                // even though the Online event is raised.
+                // While simulating, Online first makes the protocol that the simulator replaced
+                // active again; that protocol then goes online and reports it, and only with none
+                // to restore is the Online event raised here.
                 if (simStarterActive)
                 {
                     // Generate online mode changed event
                     args = new NetworkStatusEventArgs(CommsMode.Online);
 
                     // Reactivate the original protocol and shutdown simulation
-                    activeProtocol.SetMode(CommsMode.Online);
+                    ReactivateOnlineProtocol();
                     // Cleared before the event is raised, so handlers that query state see online
                     // mode.
                     simStarterActive = false;
 
-                    // Raise network event
-                    OnNetworkStatusEvent(this, args);
+                    if (activeProtocol != null)
+                    {
+                        result = activeProtocol.SetMode(mode);
+                    }
+                    else
+                    {
+                        // Raise network event
+                        OnNetworkStatusEvent(this, args);
+                    }
                 }
                 else
                 {
                     // Pass mode to the currently selected protocol
                     if (activeProtocol != null)
                     {
-                        // The protocol's own result is returned only when not simulating.
+                        // The protocol's own result is returned, as it is after simulation.
                         result = activeProtocol.SetMode(mode);
                     }
                 }
@@ -144,16 +164,17 @@ namespace WMComms
                 // Pass mode to the currently selected protocol
                 if (activeProtocol != null)
                 {
-                    // Unpowered first takes the simulator back online, then passes Unpowered on,
-                    // so the simulation flag never stays set under Unpowered.
+                    // Unpowered first leaves simulation for the protocol that the simulator
+                    // replaced, then passes Unpowered on, so the simulation flag never stays set
+                    // under Unpowered.
                     if (simStarterActive)
                     {
                         // Reactivate the original protocol and shutdown simulation
-                        activeProtocol.SetMode(CommsMode.Online);
+                        ReactivateOnlineProtocol();
                         simStarterActive = false;
                     }
 
-                    result = activeProtocol.SetMode(mode);
+                    result = (activeProtocol != null) && activeProtocol.SetMode(mode);
                 }
             }
 
@@ -294,6 +315,12 @@ namespace WMComms
             // Asking for the protocol already running returns true without shutting down or
             // rebuilding it, so its state and event subscriptions stay as they are.
             bool result = false;
+
+            // A name that matches no protocol changes nothing
+            if (protocolName != "SimStarter" && Array.IndexOf(GetProtocols(), protocolName) < 0)
+            {
+                return (false);
+            }
 
             if (activeProtocol != null)
             {
@@ -696,6 +723,20 @@ namespace WMComms
             if (activeProtocol != null)
             {
                 activeProtocol.Shutdown();
+            }
+        }
+
+        /// <summary>
+        /// Shuts the simulator down and makes the protocol that it replaced active again (none if
+        /// there was none); a protocol chosen while simulating stays.
+        /// </summary>
+        private void ReactivateOnlineProtocol()
+        {
+            if (activeProtocolName == "SimStarter")
+            {
+                activeProtocol.Shutdown();
+                activeProtocol = onlineProtocol;
+                activeProtocolName = onlineProtocolName;
             }
         }
 

@@ -71,6 +71,7 @@ namespace WMComms
                         System.Windows.Forms.MessageBox.Show("Registry GetValue Exception - " + ex.Message);
                     }
                 }
+                key.Close();
             }
             // Returns null when the key could not be opened, and an empty array when no serial
             // ports are listed.

@@ -112,7 +112,7 @@ namespace WMComms.APBinary
         }
       }
       //both simulation mode and off-line modes are treated the same for this protocol
-      else if(mode == CommsMode.Simulation)
+      else if(mode == CommsMode.Simulation || mode == CommsMode.Offline)
       {
         commsMode = CommsMode.Simulation;
         // The mode is set to Simulation before this pause so the worker stops taking new requests,
@@ -450,7 +450,13 @@ namespace WMComms.APBinary
           mComPort = null;
         }
         if(serialThread != null)
-          serialThread.Abort();
+        {
+          // Cleared before the abort, which ends this call when it runs on the worker itself, so
+          // the next CheckSerialThread starts a new worker.
+          Thread thread = serialThread;
+          serialThread = null;
+          thread.Abort();
+        }
       }
     }
 
@@ -701,7 +707,7 @@ namespace WMComms.APBinary
         }
 
         // Allows maxRetryCount + 1 read attempts in all. After a failed read the reply is read
-        // once more, to take up late bytes, before the request is sent again.
+        // once more, to take up late bytes, and the request is sent again when an attempt is left.
         for(i= 0; i <= maxRetryCount; i++)
         {
           ret = ReadResult(rxBuf, rxLen, resonseHeader);
@@ -709,7 +715,7 @@ namespace WMComms.APBinary
           {
             logMessageDelegate.Invoke(getMessageDelegate.Invoke("log_no_response"));
 
-            if(logNetworkTraffic)
+            if(logNetworkTraffic && i < maxRetryCount)
             {
               logMessage = "";
               for(sentMsgCnt = 0; sentMsgCnt < txLen; sentMsgCnt++)
@@ -722,7 +728,8 @@ namespace WMComms.APBinary
             }
             Thread.Sleep(10);
             ReadResult(rxBuf, rxLen, resonseHeader);
-            WriteMessage(txBuf, txLen);
+            if(i < maxRetryCount)
+              WriteMessage(txBuf, txLen);
           }
           if(ret) break;
         }
@@ -941,10 +948,9 @@ namespace WMComms.APBinary
         // online, and is kept (not cleared) until then.
         if(commsMode == CommsMode.Online || serialRequest == SerialRequest.NetSearch)
         {
-          // The request is read before the lock is taken, so a request posted between this read
-          // and the reset below is overwritten with None and lost.
-          copyRequest= serialRequest;
+          // The request is read and reset under one lock, so a request posted meanwhile is kept.
           Monitor.Enter(requestLock);
+          copyRequest= serialRequest;
           serialRequest = SerialRequest.None;
           Monitor.Exit(requestLock);
 

@@ -103,7 +103,10 @@ namespace WMComms.ModbusProtocol
         starter.StarterState = (StarterStatus)RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_STATE_REGISTER);
         starter.TripCode = RegisterValue(rxBuf, MODBUS_STATE_REGISTER, MODBUS_TRIP_CODE_REGISTER);
         starter.ModelNumAvailable = true;
-        netStarters.Add(starter);
+        lock (netStarters)
+        {
+          netStarters.Add(starter);
+        }
         FireStateChangeEvent(starter.Address, starter.StarterState, starter.TripCode, starter.ModelNumAvailable);
       }
     }

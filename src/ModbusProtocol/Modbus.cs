@@ -62,10 +62,12 @@ namespace WMComms.ModbusProtocol
     /// <summary>
     /// Going online creates the port wrapper once and reuses it later. Going offline sets the mode
     /// first, then waits 200 ms so the worker can finish its current pass before the port closes
-    /// and the thread is aborted. Every path returns false.
+    /// and the thread is aborted. True when the port opens or the network goes offline.
     /// </summary>
     public virtual bool SetMode(CommsMode mode)
     {
+      bool result = false;
+
       if (mode == CommsMode.Online && commsMode != CommsMode.Online)
       {
         if (mComPort == null)
@@ -80,6 +82,7 @@ namespace WMComms.ModbusProtocol
           // during the event still sees the old value.
           raise_NetworkStatusEvent(this, new NetworkStatusEventArgs(CommsMode.Online));
           commsMode = CommsMode.Online;
+          result = true;
         }
         else
         {
@@ -109,9 +112,10 @@ namespace WMComms.ModbusProtocol
 
         raise_NetworkStatusEvent(this, new NetworkStatusEventArgs(CommsMode.Offline));
         OnNetworkOffline();
+        result = true;
       }
 
-      return false;
+      return result;
     }
 
     public virtual void SetProductList(ProductRecord[] productList)
@@ -179,12 +183,15 @@ namespace WMComms.ModbusProtocol
     /// </summary>
     public virtual void SetActiveStarter(int Address)
     {
-      foreach (NetStarter starter in netStarters)
+      lock (netStarters)
       {
-        if (starter.Address == Address && Monitor.TryEnter(activeStarterLock, 6000))
+        foreach (NetStarter starter in netStarters)
         {
-          activeStarter = starter;
-          Monitor.Exit(activeStarterLock);
+          if (starter.Address == Address && Monitor.TryEnter(activeStarterLock, 6000))
+          {
+            activeStarter = starter;
+            Monitor.Exit(activeStarterLock);
+          }
         }
       }
     }
@@ -206,11 +213,15 @@ namespace WMComms.ModbusProtocol
     {
       foreach (int address in Addresses)
       {
-        foreach (NetStarter starter in netStarters)
+        // The worker adds and removes starters under the list's lock.
+        lock (netStarters)
         {
-          if (starter.Address == address && starter.StarterState != StarterStatus.Offline && starter.StarterState != StarterStatus.Connecting)
+          foreach (NetStarter starter in netStarters)
           {
-            SendCommand(Command, address);
+            if (starter.Address == address && starter.StarterState != StarterStatus.Offline && starter.StarterState != StarterStatus.Connecting)
+            {
+              SendCommand(Command, address);
+            }
           }
         }
       }
@@ -297,11 +308,14 @@ namespace WMComms.ModbusProtocol
       bool isNewStarter = true;
       CheckSerialThread();
 
-      foreach (NetStarter starter in netStarters)
+      lock (netStarters)
       {
-        if (starter.Address == netStarterInfo.Address)
+        foreach (NetStarter starter in netStarters)
         {
-          isNewStarter = false;
+          if (starter.Address == netStarterInfo.Address)
+          {
+            isNewStarter = false;
+          }
         }
       }
 
@@ -329,11 +343,14 @@ namespace WMComms.ModbusProtocol
     {
       if (netStarters != null)
       {
-        foreach (NetStarter starter in netStarters)
+        lock (netStarters)
         {
-          if (starter.Address == address)
+          foreach (NetStarter starter in netStarters)
           {
-            starter.SixWireEnabled = sixWireEnabled;
+            if (starter.Address == address)
+            {
+              starter.SixWireEnabled = sixWireEnabled;
+            }
           }
         }
       }
@@ -342,11 +359,15 @@ namespace WMComms.ModbusProtocol
     public virtual bool IsStarterOnline(int address)
     {
       bool online = false;
-      foreach (NetStarter starter in netStarters)
+      // The worker adds and removes starters under the list's lock.
+      lock (netStarters)
       {
-        if (starter.Address == address && starter.StarterState != StarterStatus.Offline)
+        foreach (NetStarter starter in netStarters)
         {
-          online = true;
+          if (starter.Address == address && starter.StarterState != StarterStatus.Offline)
+          {
+            online = true;
+          }
         }
       }
       return online;
@@ -367,7 +388,7 @@ namespace WMComms.ModbusProtocol
     }
 
     /// <summary>
-    /// Unlike SetMode(Offline), this does not null serialThread or raise any status event.
+    /// Unlike SetMode(Offline), this does not raise any status event.
     /// </summary>
     public virtual void Shutdown()
     {
@@ -380,7 +401,11 @@ namespace WMComms.ModbusProtocol
 
       if (serialThread != null)
       {
-        serialThread.Abort();
+        // Cleared before the abort, which ends this call when it runs on the worker itself, so
+        // the next CheckSerialThread starts a new worker.
+        Thread thread = serialThread;
+        serialThread = null;
+        thread.Abort();
       }
     }
 
@@ -637,12 +662,19 @@ namespace WMComms.ModbusProtocol
               // lock because the starter may have been cleared since the first check.
               if (Monitor.TryEnter(activeStarterLock, 2000))
               {
-                if (activeStarter != null)
+                // The lock is released even when going offline aborts this thread mid-poll.
+                try
                 {
-                  ReadLiveData(activeStarter, false);
-                  liveDataCntr = 0;
+                  if (activeStarter != null)
+                  {
+                    ReadLiveData(activeStarter, false);
+                    liveDataCntr = 0;
+                  }
                 }
-                Monitor.Exit(activeStarterLock);
+                finally
+                {
+                  Monitor.Exit(activeStarterLock);
+                }
               }
             }
             else if (netStarters.Count > 0)
@@ -700,8 +732,8 @@ namespace WMComms.ModbusProtocol
     }
 
     /// <summary>
-    /// Reports every listed starter as Offline and then empties the list. After this, PollStarter
-    /// treats each starter as new again.
+    /// Reports every listed starter as Offline and then empties the list and clears the active
+    /// starter. After this, PollStarter treats each starter as new again.
     /// </summary>
     private void OnNetworkOffline()
     {
@@ -715,7 +747,11 @@ namespace WMComms.ModbusProtocol
         raise_StateChangeEvent(this, args);
       }
 
-      netStarters.Clear();
+      lock (netStarters)
+      {
+        netStarters.Clear();
+      }
+      activeStarter = null;
     }
 
     /// <summary>
@@ -768,7 +804,10 @@ namespace WMComms.ModbusProtocol
         {
           activeStarter = null;
         }
-        netStarters.Remove(found);
+        lock (netStarters)
+        {
+          netStarters.Remove(found);
+        }
       }
 
       OnStarterOffline(starterAddress);
@@ -933,9 +972,9 @@ namespace WMComms.ModbusProtocol
             logMessageDelegate(receivedMessage);
           }
 
-          // Unlike ReadResult, this treats the CRC as starting three bytes from the end. It also
-          // skips the echo checks on address and function code.
-          if (CheckCRC(rxBuf, rxLen - 3))
+          // As in ReadResult, the CRC is the last two bytes. Unlike ReadResult, this skips the
+          // echo checks on address and function code.
+          if (CheckCRC(rxBuf, rxLen - 2))
           {
             result = true;
           }

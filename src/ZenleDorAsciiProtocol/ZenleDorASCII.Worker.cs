@@ -143,7 +143,9 @@ namespace WMComms.ZenleDorAsciiProtocol
                 ns.ParametersRevision = paramRevision.ToString();
                 ns.ModelNumAvailable = true;
                 ns.StarterState = StarterStatus.WAITING;
+                Monitor.Enter(netStarters);
                 netStarters.Add(ns);
+                Monitor.Exit(netStarters);
 
                 FireStateChangeEvent(ns.Address, ns.StarterState, 0, ns.ModelNumAvailable);
             }

@@ -120,6 +120,7 @@ namespace WMComms.ZenleDorAsciiProtocol
                     raise_NetworkStatusEvent(this, eReady);
 
                     commsMode = CommsMode.ONLINE;
+                    retVal = true;
                 }
                 else
                 {
@@ -160,9 +161,9 @@ namespace WMComms.ZenleDorAsciiProtocol
                 // OnNetworkOffline tells the host every known starter is OFFLINE and then empties
                 // the list, so starters must be added again through PollStarter.
                 OnNetworkOffline();
+                retVal = true;
             }
 
-            // retVal is never set, so this method always returns false whatever the outcome.
             return retVal;
         }
 
@@ -282,6 +283,7 @@ namespace WMComms.ZenleDorAsciiProtocol
         public virtual void SetActiveStarter(Int32 Address)
         {
 		    NetStarter ns;
+		    Monitor.Enter(netStarters);
 		    foreach (NetStarter ns_loopVariable in netStarters)
             {
 			    ns = ns_loopVariable;
@@ -293,6 +295,7 @@ namespace WMComms.ZenleDorAsciiProtocol
 					    Monitor.Exit(activeStarterLock);
 				    }
 		    }
+		    Monitor.Exit(netStarters);
         }
 
         /// <summary>
@@ -328,6 +331,8 @@ namespace WMComms.ZenleDorAsciiProtocol
 		    foreach (int item_loopVariable in Addresses)
             {
 			    item = item_loopVariable;
+			    // The worker adds and removes starters under the list's lock.
+			    Monitor.Enter(netStarters);
 			    foreach (NetStarter ns_loopVariable in netStarters)
                 {
 				    ns = ns_loopVariable;
@@ -340,6 +345,7 @@ namespace WMComms.ZenleDorAsciiProtocol
                         SendCommand(Command, item);
                     }
                 }
+			    Monitor.Exit(netStarters);
             }
         }
 
@@ -518,6 +524,7 @@ namespace WMComms.ZenleDorAsciiProtocol
 		    // Starters already in the list are not queued again, but a connect request still
 		    // waiting in the queue is not caught, so two quick calls for one address can both
 		    // queue.
+		    Monitor.Enter(netStarters);
 		    foreach (NetStarter ns_loopVariable in netStarters)
             {
 			    NetStarter ns = ns_loopVariable;
@@ -526,6 +533,7 @@ namespace WMComms.ZenleDorAsciiProtocol
                     OkToSend = false; 
                 }
 		    }
+		    Monitor.Exit(netStarters);
 
 		    if (OkToSend)
             {
@@ -570,6 +578,7 @@ namespace WMComms.ZenleDorAsciiProtocol
 
             if (netStarters != null)
             {
+			    Monitor.Enter(netStarters);
 			    foreach (NetStarter ns_loopVariable in netStarters)
                 {
     			    ns = ns_loopVariable;
@@ -578,6 +587,7 @@ namespace WMComms.ZenleDorAsciiProtocol
 					    ns.SixWireEnabled = sixWireEnabled;
 				    }
 			    }
+			    Monitor.Exit(netStarters);
             }
         }
 
@@ -591,6 +601,8 @@ namespace WMComms.ZenleDorAsciiProtocol
 		    NetStarter ns = null;
 		    bool gotStarter = false;
 
+		    // The worker adds and removes starters under the list's lock.
+		    Monitor.Enter(netStarters);
 		    foreach (NetStarter ns_loopVariable in netStarters)
             {
 			    ns = ns_loopVariable;
@@ -601,6 +613,7 @@ namespace WMComms.ZenleDorAsciiProtocol
 				    gotStarter = true;
 			    }
 		    }
+		    Monitor.Exit(netStarters);
 		    return gotStarter;
         }
 
@@ -648,9 +661,11 @@ namespace WMComms.ZenleDorAsciiProtocol
 
             if (serialThread != null)
             {
-                // Unlike SetMode, serialThread is not cleared here, so a later CheckSerialThread
-                // will not start a new worker.
-                serialThread.Abort();
+                // Cleared before the abort, which ends this call when it runs on the worker
+                // itself, so the next CheckSerialThread starts a new worker.
+                Thread thread = serialThread;
+                serialThread = null;
+                thread.Abort();
             }
         }
 
@@ -901,15 +916,22 @@ namespace WMComms.ZenleDorAsciiProtocol
 					    {
 						    if(Monitor.TryEnter(activeStarterLock, 2000))
 						    {
-							    // Checked again under the lock because ClearActiveStarter or
-							    // DisconnectFromStarter may have nulled it after the unlocked test
-							    // above.
-							    if(activeStarter != null)
+							    // Released even when going offline aborts this thread mid-poll.
+							    try
 							    {
-								    ReadLiveData(activeStarter, false);
-								    liveDataCntr = 0;
+								    // Checked again under the lock because ClearActiveStarter or
+								    // DisconnectFromStarter may have nulled it after the unlocked
+								    // test above.
+								    if(activeStarter != null)
+								    {
+									    ReadLiveData(activeStarter, false);
+									    liveDataCntr = 0;
+								    }
 							    }
-							    Monitor.Exit(activeStarterLock);
+							    finally
+							    {
+								    Monitor.Exit(activeStarterLock);
+							    }
 						    }
 					    }
 					    else if(netStarters.Count > 0)
@@ -973,12 +995,15 @@ namespace WMComms.ZenleDorAsciiProtocol
 			    // reference will only see the last address.
 			    e.Address = ns.Address;
 			    e.State = StarterStatus.OFFLINE;
-                ns.ModelNumAvailable = ns.ModelNumAvailable;
+                e.ModelNumberAvailable = ns.ModelNumAvailable;
 			    this.raise_StateChangeEvent(this, e);
 		    }
 		    // Cleared after the events so handlers still see the starters; all starter data is
-		    // then lost.
+		    // then lost, and no active starter is left to poll.
+		    Monitor.Enter(netStarters);
 		    netStarters.Clear();
+		    Monitor.Exit(netStarters);
+		    activeStarter = null;
         }
 
         /// <summary>
@@ -1047,12 +1072,15 @@ namespace WMComms.ZenleDorAsciiProtocol
 		    if(targetStarter != null)
 		    {
 			    // Removal and clearing of activeStarter happen under the same lock the worker uses
-			    // for the active poll, so it never polls a removed active starter.
+			    // for the active poll, so it never polls a removed active starter, and under the
+			    // list's lock, so the host never reads the list mid-change.
+			    Monitor.Enter(netStarters);
 			    Monitor.Enter(activeStarterLock);
 			    netStarters.Remove(targetStarter);
 			    if(targetStarter == activeStarter)
 				    activeStarter = null;
 			    Monitor.Exit(activeStarterLock);
+			    Monitor.Exit(netStarters);
 			
 			    OnStarterOffline(starterAddress);
 		

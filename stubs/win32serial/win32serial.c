@@ -35,7 +35,8 @@ typedef struct {
     uint16_t wReserved1;
 } DCB;
 
-/* The handle is a heap block: CloseHandle closes the device, delete frees the block. */
+/* The handle is a heap block: CloseHandle closes the device and frees the block, as Win32 releases
+ * a kernel handle; it is not the caller's to delete. */
 typedef struct {
     int fd;
     COMMTIMEOUTS timeouts;
@@ -68,7 +69,9 @@ void *CreateFileA(const char *name, uint32_t access, uint32_t share, void *secur
 
 int CloseHandle(void *handle)
 {
-    return close(((Port *)handle)->fd) == 0;
+    int closed = close(((Port *)handle)->fd) == 0;
+    free(handle);
+    return closed;
 }
 
 static long long now_ms(void)

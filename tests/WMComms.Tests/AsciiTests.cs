@@ -102,6 +102,25 @@ namespace WMComms.Tests
                 Assert.True(Pump.Until(() => Host.Snapshot(host.States).Any(e => e.Address == 5 && e.State == StarterStatus.Offline), 5000));
                 Assert.False(host.Comms.IsStarterOnline(5));
                 Assert.True(host.Comms.IsStarterOnline(3));
+
+                // The worker adds and removes starter 5 while the host keeps reading the list.
+                void CheckUntil(int from, StarterStatus state)
+                {
+                    var watch = System.Diagnostics.Stopwatch.StartNew();
+                    while (!Host.Snapshot(host.States).Skip(from).Any(e => e.Address == 5 && e.State == state))
+                    {
+                        Assert.True(watch.ElapsedMilliseconds < 10000);
+                        for (int k = 0; k < 1000; k++) Assert.True(host.Comms.IsStarterOnline(3));
+                    }
+                }
+                for (int i = 0; i < 5; i++)
+                {
+                    int seen = Host.Snapshot(host.States).Length;
+                    host.Comms.PollStarter(host.Starter(5, Set(6)));
+                    CheckUntil(seen, StarterStatus.Running);
+                    host.Comms.RemoveNetStarter(5);
+                    CheckUntil(seen, StarterStatus.Offline);
+                }
             }
         }
 

@@ -50,6 +50,12 @@ namespace WMComms.Tests
             host.Comms.PollStarter(host.Starter(3));
             Assert.Contains("AP Binary serves address 20 only, not 3", Host.Snapshot(host.Log));
             Assert.Contains(Host.Snapshot(host.Network), e => e.ErrorType == CommsErrorType.ErrorType_NOT_BINARY);
+
+            // After Shutdown, a new search gets a new worker.
+            host.Comms.Shutdown();
+            int seen = Host.Snapshot(host.Search).Length;
+            host.Comms.StartNetSearch();
+            Assert.Equal(20, WaitFor(host.Search, seen, e => e.StarterFound).Address);
         }
 
         [Fact]

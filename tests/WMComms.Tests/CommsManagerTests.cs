@@ -10,6 +10,7 @@ namespace WMComms.Tests
         public void OffersTheThreeProtocolsAndBuildsEach()
         {
             var comms = new CommsManager();
+            Assert.False(comms.SetProtocol("Profibus"));
             string[] names = comms.GetProtocols();
             Assert.Equal(new[] { "AP Binary", "AP ASCII", "Modbus" }, names);
             foreach (string name in names)
@@ -45,11 +46,19 @@ namespace WMComms.Tests
             host.GoOnline("Modbus", link);
             host.Comms.PollStarter(host.Starter(3));
             Assert.True(Pump.Until(() => host.Comms.IsStarterOnline(3), 5000));
+            // An unknown protocol name leaves the running one as it is.
+            Assert.False(host.Comms.SetProtocol("Profibus"));
+            Assert.True(host.Comms.IsStarterOnline(3));
 
             host.Comms.DisableComms();
             Assert.True(Pump.Until(() => Host.Snapshot(host.Network).Any(e =>
                 e.Mode == CommsMode.Offline && e.ErrorMessage == link.PortName + " has been closed or has an error"), 5000));
             Assert.False(host.Comms.IsStarterOnline(3));
+
+            // Online again, a new worker serves the starter.
+            Assert.True(host.Comms.SetMode(CommsMode.Online));
+            host.Comms.PollStarter(host.Starter(3));
+            Assert.True(Pump.Until(() => host.Comms.IsStarterOnline(3), 5000));
         }
     }
 }

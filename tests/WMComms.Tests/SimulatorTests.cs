@@ -55,9 +55,13 @@ namespace WMComms.Tests
         public void OfflineModeBringsPolledStartersOnline()
         {
             var host = new Host();
+            using (var link = new SerialLink("ap-ascii", "3", "5"))
             using (host)
             {
-                host.Comms.SetMode(CommsMode.Offline);
+                host.GoOnline("AP ASCII", link);
+                host.Comms.PollStarter(host.Starter(5));
+                Assert.True(StateAfter(host, 0, 5, StarterStatus.Stopped));
+                Assert.True(host.Comms.SetMode(CommsMode.Offline));
                 Assert.Contains(Host.Snapshot(host.Network), e => e.Mode == CommsMode.Offline);
 
                 host.Comms.PollStarter(host.Starter(1, Motor(500, 100, 300, 1000, 300)));
@@ -67,6 +71,13 @@ namespace WMComms.Tests
                 Assert.True(host.Comms.IsStarterOnline(1));
                 Assert.True(host.Comms.IsStarterOnline(2));
                 Assert.False(host.Comms.IsStarterOnline(3));
+
+                // Online again: the serial protocol chosen before comes back, with a new worker.
+                int from = Host.Snapshot(host.States).Length;
+                Assert.True(host.Comms.SetMode(CommsMode.Online));
+                Assert.Equal(CommsMode.Online, Host.Snapshot(host.Network).Last().Mode);
+                host.Comms.PollStarter(host.Starter(3));
+                Assert.True(StateAfter(host, from, 3, StarterStatus.Stopped));
             }
         }
 
