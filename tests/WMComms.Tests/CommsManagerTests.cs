@@ -53,10 +53,11 @@ namespace WMComms.Tests
             host.Comms.DisableComms();
             Assert.True(Pump.Until(() => Host.Snapshot(host.Network).Any(e =>
                 e.Mode == CommsMode.Offline && e.ErrorMessage == link.PortName + " has been closed or has an error"), 5000));
-            Assert.False(host.Comms.IsStarterOnline(3));
+            // The event comes before the worker empties the list and shuts the network down.
+            Assert.True(Pump.Until(() => !host.Comms.IsStarterOnline(3), 5000));
 
-            // Online again, a new worker serves the starter.
-            Assert.True(host.Comms.SetMode(CommsMode.Online));
+            // Online again once the network is down, a new worker serves the starter.
+            Assert.True(Pump.Until(() => host.Comms.SetMode(CommsMode.Online), 5000));
             host.Comms.PollStarter(host.Starter(3));
             Assert.True(Pump.Until(() => host.Comms.IsStarterOnline(3), 5000));
         }
