@@ -840,17 +840,16 @@ namespace WMComms
                     value);
             }
         }
-        protected virtual void raise_LiveDataEvent(object value0,
-            LiveDataEventArgs value1)
+        protected virtual void raise_LiveDataEvent(object sender,
+            LiveDataEventArgs e)
         {
-            LiveDataHandler handler = null;
-            handler = this.liveDataHandler;
+            LiveDataHandler handler = this.liveDataHandler;
             // The handler is copied to a local before the null check, so a handler removed between
             // the check and the call cannot cause a null invoke; the other raise_ methods work the
             // same way.
-            if ((System.Delegate)handler != (System.Delegate)null)
+            if (handler != null)
             {
-                handler.Invoke(value0, value1);
+                handler.Invoke(sender, e);
             }
         }
 
@@ -867,14 +866,13 @@ namespace WMComms
                     value);
             }
         }
-        protected virtual void raise_StateChangeEvent(object value0,
-            StarterStateChangeEventArgs value1)
+        protected virtual void raise_StateChangeEvent(object sender,
+            StarterStateChangeEventArgs e)
         {
-            StateChangeHandler handler = null;
-            handler = this.stateChangeHandler;
-            if ((System.Delegate)handler != (System.Delegate)null)
+            StateChangeHandler handler = this.stateChangeHandler;
+            if (handler != null)
             {
-                handler.Invoke(value0, value1);
+                handler.Invoke(sender, e);
             }
         }
 
@@ -891,14 +889,13 @@ namespace WMComms
                     value);
             }
         }
-        protected virtual void raise_NetSearchEvent(object value0,
-            NetSearchEventArgs value1)
+        protected virtual void raise_NetSearchEvent(object sender,
+            NetSearchEventArgs e)
         {
-            NetSearchHandler handler = null;
-            handler = this.netSearchHandler;
-            if ((System.Delegate)handler != (System.Delegate)null)
+            NetSearchHandler handler = this.netSearchHandler;
+            if (handler != null)
             {
-                handler.Invoke(value0, value1);
+                handler.Invoke(sender, e);
             }
         }
 
@@ -916,13 +913,12 @@ namespace WMComms
             }
         }
         protected virtual void raise_ParameterDownloadEvent
-            (object value0, ParamDownloadEventArgs value1)
+            (object sender, ParamDownloadEventArgs e)
         {
-            ParameterDownloadHandler handler = null;
-            handler = this.parameterDownloadHandler;
-            if ((System.Delegate)handler != (System.Delegate)null)
+            ParameterDownloadHandler handler = this.parameterDownloadHandler;
+            if (handler != null)
             {
-                handler.Invoke(value0, value1);
+                handler.Invoke(sender, e);
             }
         }
 
@@ -939,14 +935,13 @@ namespace WMComms
                     this.parameterUploadHandler, value);
             }
         }
-        protected virtual void raise_ParameterUploadEvent(object value0,
-            ParamUploadEventArgs value1)
+        protected virtual void raise_ParameterUploadEvent(object sender,
+            ParamUploadEventArgs e)
         {
-            ParameterUploadHandler handler = null;
-            handler = this.parameterUploadHandler;
-            if ((System.Delegate)handler != (System.Delegate)null)
+            ParameterUploadHandler handler = this.parameterUploadHandler;
+            if (handler != null)
             {
-                handler.Invoke(value0, value1);
+                handler.Invoke(sender, e);
             }
         }
 
@@ -965,13 +960,12 @@ namespace WMComms
             }
         }
         protected virtual void raise_SingleParameterUploadEvent
-            (object value0, ParamUploadEventArgs value1)
+            (object sender, ParamUploadEventArgs e)
         {
-            SingleParameterUploadHandler handler = null;
-            handler = this.singleParameterUploadHandler;
-            if ((System.Delegate)handler != (System.Delegate)null)
+            SingleParameterUploadHandler handler = this.singleParameterUploadHandler;
+            if (handler != null)
             {
-                handler.Invoke(value0, value1);
+                handler.Invoke(sender, e);
             }
         }
 
@@ -990,13 +984,12 @@ namespace WMComms
             }
         }
         protected virtual void raise_SingleParameterDownloadEvent
-            (object value0, ParamDownloadEventArgs value1)
+            (object sender, ParamDownloadEventArgs e)
         {
-            SingleParameterDownloadHandler handler = null;
-            handler = this.singleParameterDownloadHandler;
-            if ((System.Delegate)handler != (System.Delegate)null)
+            SingleParameterDownloadHandler handler = this.singleParameterDownloadHandler;
+            if (handler != null)
             {
-                handler.Invoke(value0, value1);
+                handler.Invoke(sender, e);
             }
         }
 
@@ -1013,14 +1006,13 @@ namespace WMComms
                     this.networkStatusHandler, value);
             }
         }
-        protected virtual void raise_NetworkStatusEvent(object value0,
-            NetworkStatusEventArgs value1)
+        protected virtual void raise_NetworkStatusEvent(object sender,
+            NetworkStatusEventArgs e)
         {
-            NetworkStatusHandler handler = null;
-            handler = this.networkStatusHandler;
-            if ((System.Delegate)handler != (System.Delegate)null)
+            NetworkStatusHandler handler = this.networkStatusHandler;
+            if (handler != null)
             {
-                handler.Invoke(value0, value1);
+                handler.Invoke(sender, e);
             }
         }
 
@@ -1037,14 +1029,13 @@ namespace WMComms
                     this.registerDataHandler, value);
             }
         }
-        protected virtual void raise_RegisterDataEvent(object value0,
-            RegisterEventArgs value1)
+        protected virtual void raise_RegisterDataEvent(object sender,
+            RegisterEventArgs e)
         {
-            RegisterDataHandler handler = null;
-            handler = this.registerDataHandler;
-            if ((System.Delegate)handler != (System.Delegate)null)
+            RegisterDataHandler handler = this.registerDataHandler;
+            if (handler != null)
             {
-                handler.Invoke(value0, value1);
+                handler.Invoke(sender, e);
             }
         }
 
@@ -1061,14 +1052,13 @@ namespace WMComms
                     this.readTextHandler, value);
             }
         }
-        protected virtual void raise_ReadTextEvent(object value0,
-            ReadTextEventArgs value1)
+        protected virtual void raise_ReadTextEvent(object sender,
+            ReadTextEventArgs e)
         {
-            ReadTextHandler handler = null;
-            handler = this.readTextHandler;
-            if ((System.Delegate)handler != (System.Delegate)null)
+            ReadTextHandler handler = this.readTextHandler;
+            if (handler != null)
             {
-                handler.Invoke(value0, value1);
+                handler.Invoke(sender, e);
             }
         }
 

@@ -460,117 +460,117 @@ namespace WMComms.APBinary
       }
     }
 
-    protected virtual void raise_LiveDataEvent(object value0, WMComms.LiveDataEventArgs value1)
+    protected virtual void raise_LiveDataEvent(object sender, WMComms.LiveDataEventArgs e)
     {
-      LiveDataHandler value = null;
+      LiveDataHandler handler = null;
       // The handler is copied under lock so a handler removed at the same moment cannot turn into
       // null between the check and the call.
       lock (this)
       {
-        value = LiveDataEvent;
+        handler = LiveDataEvent;
       }
 
-      if ((object)value != null)
-        value(value0, value1);
+      if (handler != null)
+        handler(sender, e);
     }
-    protected virtual void raise_StateChangeEvent(object value0, WMComms.StarterStateChangeEventArgs value1)
+    protected virtual void raise_StateChangeEvent(object sender, WMComms.StarterStateChangeEventArgs e)
     {
-      StateChangeHandler value = null;
+      StateChangeHandler handler = null;
       lock (this)
       {
-        value = StateChangeEvent;
+        handler = StateChangeEvent;
       }
 
-      if ((object)value != null)
-        value(value0, value1);
+      if (handler != null)
+        handler(sender, e);
     }
-    protected virtual void raise_NetSearchEvent(object value0, WMComms.NetSearchEventArgs value1)
+    protected virtual void raise_NetSearchEvent(object sender, WMComms.NetSearchEventArgs e)
     {
-      NetSearchHandler value = null;
+      NetSearchHandler handler = null;
       lock (this)
       {
-        value = NetSearchEvent;
+        handler = NetSearchEvent;
       }
 
-      if ((object)value != null)
-        value(value0, value1);
+      if (handler != null)
+        handler(sender, e);
     }
-    protected virtual void raise_ParameterDownloadEvent(object value0, WMComms.ParamDownloadEventArgs value1)
+    protected virtual void raise_ParameterDownloadEvent(object sender, WMComms.ParamDownloadEventArgs e)
     {
-      ParameterDownloadHandler value = null;
+      ParameterDownloadHandler handler = null;
       lock (this)
       {
-        value = ParameterDownloadEvent;
+        handler = ParameterDownloadEvent;
       }
 
-      if ((object)value != null)
-        value(value0, value1);
+      if (handler != null)
+        handler(sender, e);
     }
-    protected virtual void raise_ParameterUploadEvent(object value0, WMComms.ParamUploadEventArgs value1)
+    protected virtual void raise_ParameterUploadEvent(object sender, WMComms.ParamUploadEventArgs e)
     {
-      ParameterUploadHandler value = null;
+      ParameterUploadHandler handler = null;
       lock (this)
       {
-        value = ParameterUploadEvent;
+        handler = ParameterUploadEvent;
       }
 
-      if ((object)value != null)
-        value(value0, value1);
+      if (handler != null)
+        handler(sender, e);
     }
-    protected virtual void raise_SingleParameterUploadEvent(object value0, WMComms.ParamUploadEventArgs value1)
+    protected virtual void raise_SingleParameterUploadEvent(object sender, WMComms.ParamUploadEventArgs e)
     {
-      SingleParameterUploadHandler value = null;
+      SingleParameterUploadHandler handler = null;
       lock (this)
       {
-        value = SingleParameterUploadEvent;
+        handler = SingleParameterUploadEvent;
       }
 
-      if ((object)value != null)
-        value(value0, value1);
+      if (handler != null)
+        handler(sender, e);
     }
-    protected virtual void raise_SingleParameterDownloadEvent(object value0, WMComms.ParamDownloadEventArgs value1)
+    protected virtual void raise_SingleParameterDownloadEvent(object sender, WMComms.ParamDownloadEventArgs e)
     {
-      SingleParameterDownloadHandler value = null;
+      SingleParameterDownloadHandler handler = null;
       lock (this)
       {
-        value = SingleParameterDownloadEvent;
+        handler = SingleParameterDownloadEvent;
       }
 
-      if ((object)value != null)
-        value(value0, value1);
+      if (handler != null)
+        handler(sender, e);
     }
-    protected virtual void raise_NetworkStatusEvent(object value0, WMComms.NetworkStatusEventArgs value1)
+    protected virtual void raise_NetworkStatusEvent(object sender, WMComms.NetworkStatusEventArgs e)
     {
-      NetworkStatusHandler value = null;
+      NetworkStatusHandler handler = null;
       lock (this)
       {
-        value = NetworkStatusEvent;
+        handler = NetworkStatusEvent;
       }
 
-      if ((object)value != null)
-        value(value0, value1);
+      if (handler != null)
+        handler(sender, e);
     }
-    protected virtual void raise_RegisterDataEvent(object value0, WMComms.RegisterEventArgs value1)
+    protected virtual void raise_RegisterDataEvent(object sender, WMComms.RegisterEventArgs e)
     {
-      RegisterDataHandler value = null;
+      RegisterDataHandler handler = null;
       lock (this)
       {
-        value = RegisterDataEvent;
+        handler = RegisterDataEvent;
       }
 
-      if ((object)value != null)
-        value(value0, value1);
+      if (handler != null)
+        handler(sender, e);
     }
-    protected virtual void raise_ReadTextEvent(object value0, WMComms.ReadTextEventArgs value1)
+    protected virtual void raise_ReadTextEvent(object sender, WMComms.ReadTextEventArgs e)
     {
-      ReadTextHandler value = null;
+      ReadTextHandler handler = null;
       lock (this)
       {
-        value = ReadTextEvent;
+        handler = ReadTextEvent;
       }
 
-      if ((object)value != null)
-        value(value0, value1);
+      if (handler != null)
+        handler(sender, e);
     }
 
     public bool LogNetworkTraffic

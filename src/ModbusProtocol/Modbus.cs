@@ -422,12 +422,12 @@ namespace WMComms.ModbusProtocol
       remove { liveDataHandler -= value; }
     }
 
-    protected virtual void raise_LiveDataEvent(object value0, LiveDataEventArgs value1)
+    protected virtual void raise_LiveDataEvent(object sender, LiveDataEventArgs e)
     {
       LiveDataHandler handler = liveDataHandler;
       if (handler != null)
       {
-        handler(value0, value1);
+        handler(sender, e);
       }
     }
 
@@ -439,12 +439,12 @@ namespace WMComms.ModbusProtocol
       remove { stateChangeHandler -= value; }
     }
 
-    protected virtual void raise_StateChangeEvent(object value0, StarterStateChangeEventArgs value1)
+    protected virtual void raise_StateChangeEvent(object sender, StarterStateChangeEventArgs e)
     {
       StateChangeHandler handler = stateChangeHandler;
       if (handler != null)
       {
-        handler(value0, value1);
+        handler(sender, e);
       }
     }
 
@@ -456,12 +456,12 @@ namespace WMComms.ModbusProtocol
       remove { netSearchHandler -= value; }
     }
 
-    protected virtual void raise_NetSearchEvent(object value0, NetSearchEventArgs value1)
+    protected virtual void raise_NetSearchEvent(object sender, NetSearchEventArgs e)
     {
       NetSearchHandler handler = netSearchHandler;
       if (handler != null)
       {
-        handler(value0, value1);
+        handler(sender, e);
       }
     }
 
@@ -473,12 +473,12 @@ namespace WMComms.ModbusProtocol
       remove { parameterDownloadHandler -= value; }
     }
 
-    protected virtual void raise_ParameterDownloadEvent(object value0, ParamDownloadEventArgs value1)
+    protected virtual void raise_ParameterDownloadEvent(object sender, ParamDownloadEventArgs e)
     {
       ParameterDownloadHandler handler = parameterDownloadHandler;
       if (handler != null)
       {
-        handler(value0, value1);
+        handler(sender, e);
       }
     }
 
@@ -490,12 +490,12 @@ namespace WMComms.ModbusProtocol
       remove { parameterUploadHandler -= value; }
     }
 
-    protected virtual void raise_ParameterUploadEvent(object value0, ParamUploadEventArgs value1)
+    protected virtual void raise_ParameterUploadEvent(object sender, ParamUploadEventArgs e)
     {
       ParameterUploadHandler handler = parameterUploadHandler;
       if (handler != null)
       {
-        handler(value0, value1);
+        handler(sender, e);
       }
     }
 
@@ -507,12 +507,12 @@ namespace WMComms.ModbusProtocol
       remove { singleParameterUploadHandler -= value; }
     }
 
-    protected virtual void raise_SingleParameterUploadEvent(object value0, ParamUploadEventArgs value1)
+    protected virtual void raise_SingleParameterUploadEvent(object sender, ParamUploadEventArgs e)
     {
       SingleParameterUploadHandler handler = singleParameterUploadHandler;
       if (handler != null)
       {
-        handler(value0, value1);
+        handler(sender, e);
       }
     }
 
@@ -524,12 +524,12 @@ namespace WMComms.ModbusProtocol
       remove { singleParameterDownloadHandler -= value; }
     }
 
-    protected virtual void raise_SingleParameterDownloadEvent(object value0, ParamDownloadEventArgs value1)
+    protected virtual void raise_SingleParameterDownloadEvent(object sender, ParamDownloadEventArgs e)
     {
       SingleParameterDownloadHandler handler = singleParameterDownloadHandler;
       if (handler != null)
       {
-        handler(value0, value1);
+        handler(sender, e);
       }
     }
 
@@ -541,12 +541,12 @@ namespace WMComms.ModbusProtocol
       remove { networkStatusHandler -= value; }
     }
 
-    protected virtual void raise_NetworkStatusEvent(object value0, NetworkStatusEventArgs value1)
+    protected virtual void raise_NetworkStatusEvent(object sender, NetworkStatusEventArgs e)
     {
       NetworkStatusHandler handler = networkStatusHandler;
       if (handler != null)
       {
-        handler(value0, value1);
+        handler(sender, e);
       }
     }
 
@@ -558,12 +558,12 @@ namespace WMComms.ModbusProtocol
       remove { registerDataHandler -= value; }
     }
 
-    protected virtual void raise_RegisterDataEvent(object value0, RegisterEventArgs value1)
+    protected virtual void raise_RegisterDataEvent(object sender, RegisterEventArgs e)
     {
       RegisterDataHandler handler = registerDataHandler;
       if (handler != null)
       {
-        handler(value0, value1);
+        handler(sender, e);
       }
     }
 
@@ -575,12 +575,12 @@ namespace WMComms.ModbusProtocol
       remove { readTextHandler -= value; }
     }
 
-    protected virtual void raise_ReadTextEvent(object value0, ReadTextEventArgs value1)
+    protected virtual void raise_ReadTextEvent(object sender, ReadTextEventArgs e)
     {
       ReadTextHandler handler = readTextHandler;
       if (handler != null)
       {
-        handler(value0, value1);
+        handler(sender, e);
       }
     }
 

@@ -674,15 +674,14 @@ namespace WMComms.ZenleDorAsciiProtocol
         ///	Also would generally occur when a starter status changes.
         /// </summary>
         public virtual event LiveDataHandler LiveDataEvent;
-        protected virtual void raise_LiveDataEvent(object value0, LiveDataEventArgs value1)
+        protected virtual void raise_LiveDataEvent(object sender, LiveDataEventArgs e)
         {
-		    LiveDataHandler temp = null;
 		    // The handler is copied first so an unsubscribe on another thread between the null
 		    // check and the call cannot cause a null call.
-		    temp = LiveDataEvent;
-		    if ((temp != null))
+		    LiveDataHandler handler = LiveDataEvent;
+		    if ((handler != null))
             {
-			    temp(value0, value1);
+			    handler(sender, e);
 		    }
         }
 
@@ -691,13 +690,12 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// case of a new network device being search for and subsequetly found.
         /// </summary>
         public virtual event StateChangeHandler StateChangeEvent;
-        protected virtual void raise_StateChangeEvent(object value0, StarterStateChangeEventArgs value1)
+        protected virtual void raise_StateChangeEvent(object sender, StarterStateChangeEventArgs e)
         {
-		    StateChangeHandler temp = null;
-		    temp = StateChangeEvent;
-		    if ((temp != null))
+		    StateChangeHandler handler = StateChangeEvent;
+		    if ((handler != null))
             {
-			    temp(value0, value1);
+			    handler(sender, e);
 		    }
         }
 
@@ -706,13 +704,12 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// will be triggered when a net search has completed.
         /// </summary>
         public virtual event NetSearchHandler NetSearchEvent;
-        protected virtual void raise_NetSearchEvent(object value0, NetSearchEventArgs value1)
+        protected virtual void raise_NetSearchEvent(object sender, NetSearchEventArgs e)
         {
-		    NetSearchHandler temp = null;
-		    temp = NetSearchEvent;
-		    if ((temp != null))
+		    NetSearchHandler handler = NetSearchEvent;
+		    if ((handler != null))
             {
-			    temp(value0, value1);
+			    handler(sender, e);
 		    }
         }
 
@@ -721,13 +718,12 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// a ParameterSet is usually returned by the method to host application.
         /// </summary>
         public virtual event ParameterDownloadHandler ParameterDownloadEvent;
-        protected virtual void raise_ParameterDownloadEvent(object value0, ParamDownloadEventArgs value1)
+        protected virtual void raise_ParameterDownloadEvent(object sender, ParamDownloadEventArgs e)
         {
-		    ParameterDownloadHandler temp = null;
-		    temp = ParameterDownloadEvent;
-		    if ((temp != null))
+		    ParameterDownloadHandler handler = ParameterDownloadEvent;
+		    if ((handler != null))
             {
-			    temp(value0, value1);
+			    handler(sender, e);
 		    }
         }
 
@@ -736,13 +732,12 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// upload progress/status.
         /// </summary>
         public virtual event ParameterUploadHandler ParameterUploadEvent;
-        protected virtual void raise_ParameterUploadEvent(object value0, ParamUploadEventArgs value1)
+        protected virtual void raise_ParameterUploadEvent(object sender, ParamUploadEventArgs e)
         {
-		    ParameterUploadHandler temp = null;
-		    temp = ParameterUploadEvent;
-		    if ((temp != null))
+		    ParameterUploadHandler handler = ParameterUploadEvent;
+		    if ((handler != null))
             {
-			    temp(value0, value1);
+			    handler(sender, e);
 		    }
         }
 
@@ -750,13 +745,12 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// Occurs when a single parameter is uploaded to the device.
         /// </summary>
         public virtual event SingleParameterUploadHandler SingleParameterUploadEvent;
-        protected virtual void raise_SingleParameterUploadEvent(object value0, ParamUploadEventArgs value1)
+        protected virtual void raise_SingleParameterUploadEvent(object sender, ParamUploadEventArgs e)
         {
-		    SingleParameterUploadHandler temp = null;
-		    temp = SingleParameterUploadEvent;
-		    if ((temp != null))
+		    SingleParameterUploadHandler handler = SingleParameterUploadEvent;
+		    if ((handler != null))
             {
-			    temp(value0, value1);
+			    handler(sender, e);
 		    }
         }
 
@@ -765,13 +759,12 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// a ParameterSet is usually returned by the method to host application.
         /// </summary>
         public virtual event SingleParameterDownloadHandler SingleParameterDownloadEvent;
-        protected virtual void raise_SingleParameterDownloadEvent(object value0, ParamDownloadEventArgs value1)
+        protected virtual void raise_SingleParameterDownloadEvent(object sender, ParamDownloadEventArgs e)
         {
-		    SingleParameterDownloadHandler temp = null;
-		    temp = SingleParameterDownloadEvent;
-		    if ((temp != null)) 
+		    SingleParameterDownloadHandler handler = SingleParameterDownloadEvent;
+		    if ((handler != null)) 
             {
-			    temp(value0, value1);
+			    handler(sender, e);
 		    }
         }
 
@@ -780,13 +773,12 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// will be triggered when a net search has completed.
         /// </summary>
         public virtual event NetworkStatusHandler NetworkStatusEvent;
-        protected virtual void raise_NetworkStatusEvent(object value0, NetworkStatusEventArgs value1)
+        protected virtual void raise_NetworkStatusEvent(object sender, NetworkStatusEventArgs e)
         {
-		    NetworkStatusHandler temp = null;
-		    temp = NetworkStatusEvent;
-		    if ((temp != null))
+		    NetworkStatusHandler handler = NetworkStatusEvent;
+		    if ((handler != null))
             {
-			    temp(value0, value1);
+			    handler(sender, e);
 		    }
         }
 
@@ -796,13 +788,12 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// map custom registers to a meaningful property, i.e. custom register 0x800 may equate voltage.
         /// </summary>
         public virtual event RegisterDataHandler RegisterDataEvent;
-        protected virtual void raise_RegisterDataEvent(object value0, RegisterEventArgs value1)
+        protected virtual void raise_RegisterDataEvent(object sender, RegisterEventArgs e)
         {
-		    RegisterDataHandler temp = null;
-		    temp = RegisterDataEvent;
-		    if ((temp != null))
+		    RegisterDataHandler handler = RegisterDataEvent;
+		    if ((handler != null))
             {
-			    temp(value0, value1);
+			    handler(sender, e);
 		    }
         }
 
@@ -811,13 +802,12 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// values of the sixwire encapsulated text must be registered first.
         /// </summary>
         public virtual event ReadTextHandler ReadTextEvent;
-        protected virtual void raise_ReadTextEvent(object value0, ReadTextEventArgs value1)
+        protected virtual void raise_ReadTextEvent(object sender, ReadTextEventArgs e)
         {
-		    ReadTextHandler temp = null;
-		    temp = ReadTextEvent;
-		    if ((temp != null))
+		    ReadTextHandler handler = ReadTextEvent;
+		    if ((handler != null))
             {
-			    temp(value0, value1);
+			    handler(sender, e);
 		    }
         }
 
