@@ -282,11 +282,9 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// <param name="Address">The address of the starter to assign as the active starter.</param>
         public virtual void SetActiveStarter(Int32 Address)
         {
-		    NetStarter ns;
 		    Monitor.Enter(netStarters);
-		    foreach (NetStarter ns_loopVariable in netStarters)
+		    foreach (NetStarter ns in netStarters)
             {
-			    ns = ns_loopVariable;
 			    // The lock is taken per match with a 6 s timeout. If it cannot be taken in time,
 			    // the active starter is left unchanged and no error is reported.
 			    if(ns.Address == Address && Monitor.TryEnter(activeStarterLock, 6000))
@@ -325,24 +323,19 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// <param name="Address">The address of the starter in the group to which to send the command to.</param>
         public virtual void SendGroupCommand(StarterCommand Command, List<Int32> Addresses)
         {
-		    NetStarter ns;
-		    int item;
-
-		    foreach (int item_loopVariable in Addresses)
+		    foreach (int address in Addresses)
             {
-			    item = item_loopVariable;
 			    // The worker adds and removes starters under the list's lock.
 			    Monitor.Enter(netStarters);
-			    foreach (NetStarter ns_loopVariable in netStarters)
+			    foreach (NetStarter ns in netStarters)
                 {
-				    ns = ns_loopVariable;
 				    // Commands go only to starters that are neither OFFLINE nor WAITING. Addresses
 				    // not in the list are skipped, and a duplicate address gets the command more
 				    // than once.
-				    if (ns.Address == item && ns.StarterState != StarterStatus.OFFLINE
+				    if (ns.Address == address && ns.StarterState != StarterStatus.OFFLINE
 				        && ns.StarterState != StarterStatus.WAITING)
                     {
-                        SendCommand(Command, item);
+                        SendCommand(Command, address);
                     }
                 }
 			    Monitor.Exit(netStarters);
@@ -525,9 +518,8 @@ namespace WMComms.ZenleDorAsciiProtocol
 		    // waiting in the queue is not caught, so two quick calls for one address can both
 		    // queue.
 		    Monitor.Enter(netStarters);
-		    foreach (NetStarter ns_loopVariable in netStarters)
+		    foreach (NetStarter ns in netStarters)
             {
-			    NetStarter ns = ns_loopVariable;
                 if (ns.Address == netStarterInfo.Address)
                 {
                     OkToSend = false; 
@@ -574,14 +566,11 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// <param name="sixWireEnabled">Whether six wire enabled or not.</param>
         public virtual void UpdateSixWireFlag(Int32 address, bool sixWireEnabled)
         {
-            NetStarter ns;
-
             if (netStarters != null)
             {
 			    Monitor.Enter(netStarters);
-			    foreach (NetStarter ns_loopVariable in netStarters)
+			    foreach (NetStarter ns in netStarters)
                 {
-    			    ns = ns_loopVariable;
 				    if (ns.Address == address)
 				    {
 					    ns.SixWireEnabled = sixWireEnabled;
@@ -598,14 +587,12 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// <returns>True if the starter is online, false if offline.</returns>
         public virtual bool IsStarterOnline(Int32 address)
         {
-		    NetStarter ns = null;
 		    bool gotStarter = false;
 
 		    // The worker adds and removes starters under the list's lock.
 		    Monitor.Enter(netStarters);
-		    foreach (NetStarter ns_loopVariable in netStarters)
+		    foreach (NetStarter ns in netStarters)
             {
-			    ns = ns_loopVariable;
 			    // Unknown addresses return false, the same as OFFLINE. A WAITING starter counts as
 			    // online.
 			    if (ns.Address == address && (ns.StarterState != StarterStatus.OFFLINE))
@@ -977,10 +964,8 @@ namespace WMComms.ZenleDorAsciiProtocol
         {
 		    StarterStateChangeEventArgs e = null;
 		    e = new StarterStateChangeEventArgs();
-		    foreach (NetStarter ns_loopVariable in netStarters)
+		    foreach (NetStarter ns in netStarters)
 		    {
-			    NetStarter ns = null;
-			    ns = ns_loopVariable;
 			    // One args object is reused for every starter, so a handler that keeps the
 			    // reference will only see the last address.
 			    e.Address = ns.Address;
@@ -1004,10 +989,8 @@ namespace WMComms.ZenleDorAsciiProtocol
         {
 		    StarterStateChangeEventArgs e = null;
 		    e = new StarterStateChangeEventArgs();
-		    foreach (NetStarter ns_loopVariable in netStarters)
+		    foreach (NetStarter ns in netStarters)
 		    {
-			    NetStarter ns = null;
-			    ns = ns_loopVariable;
 			    if(ns.Address == starterAddress)
 			    {
 				    // The error is reported as COMMS_ERROR, not OFFLINE, so the network stays up.
@@ -1044,15 +1027,12 @@ namespace WMComms.ZenleDorAsciiProtocol
         private void DisconnectFromStarter(int starterAddress)
         {
 		    NetStarter targetStarter;
-		    NetStarter ns;
-            Exception x;
 
         try
 			    {
 		    targetStarter = null;
-		    foreach (NetStarter ns_loopVariable in netStarters)
+		    foreach (NetStarter ns in netStarters)
 		    {
-			    ns = ns_loopVariable;
 			    if(ns.Address == starterAddress) 
                 {
 				    targetStarter = ns;
@@ -1077,9 +1057,8 @@ namespace WMComms.ZenleDorAsciiProtocol
 		    }
 
         }
-			    catch (Exception x_tmp)
+			    catch (Exception x)
         {
-                    x = x_tmp;
                     // Runs on the serial worker thread, so this message box blocks that thread and
                     // with it all comms until it is closed.
                     MessageBox.Show(x.Message);
@@ -1111,7 +1090,7 @@ namespace WMComms.ZenleDorAsciiProtocol
 
             // Frame layout is STX, three command characters, two ASCII hex LRC characters, ETX, so
             // txBuf must hold at least 7 bytes and request at least 3 characters.
-            txBuf[0] = 2;
+            txBuf[0] = STX;
             txBuf[1] = (byte) request[0];
             txBuf[2] = (byte) request[1];
             txBuf[3] = (byte) request[2];
@@ -1139,7 +1118,7 @@ namespace WMComms.ZenleDorAsciiProtocol
 
             error = null;
 
-            bool success_ = false;
+            bool success = false;
 
             if (this.mComPort.Read(readBuffer, readLength))
             {
@@ -1148,7 +1127,7 @@ namespace WMComms.ZenleDorAsciiProtocol
                     str = "";
                     for(i = 0; i < readLength; ++i)
                     {
-                        byte val = (byte)readBuffer[i];
+                        byte val = readBuffer[i];
                         str = str + ("[" + val.ToString()) + "] ";
                     }
 
@@ -1163,13 +1142,13 @@ namespace WMComms.ZenleDorAsciiProtocol
                 {
                     if (readBuffer[0] == responseHeader)
                     {
-                        success_ = true;
+                        success = true;
                     }
                     else
                     {
                         error = getMessageDelegate("log_invalid_response");
 
-                        switch ((byte)readBuffer[0])
+                        switch (readBuffer[0])
                         {
                             // 21 is NAK, which this code reports as the device rejecting the LRC
                             // of the request.
@@ -1181,7 +1160,7 @@ namespace WMComms.ZenleDorAsciiProtocol
                                 error = error + "Invalid command or parameter out of range (ERR)";
                                 break;
                             default:
-                                error = error + "Unknown code (" + ((byte)readBuffer[0]).ToString() + ")";
+                                error = error + "Unknown code (" + readBuffer[0].ToString() + ")";
                                 break;
                         }
                         logMessageDelegate(error);
@@ -1199,11 +1178,11 @@ namespace WMComms.ZenleDorAsciiProtocol
                             // else branch is not reached for a framed reply.
                             if (readBuffer[0] == responseHeader)
                             {
-                                success_ = true;
+                                success = true;
                             }
                             else
                             {
-                                logMessageDelegate("Invalid response header - " + ((byte)readBuffer[0]).ToString());
+                                logMessageDelegate("Invalid response header - " + readBuffer[0].ToString());
                             }
                         }
                         else
@@ -1213,12 +1192,12 @@ namespace WMComms.ZenleDorAsciiProtocol
                     }
                     else
                     {
-                        logMessageDelegate("Frame header error. Code = " + ((byte)readBuffer[0]).ToString());
+                        logMessageDelegate("Frame header error. Code = " + readBuffer[0].ToString());
                     }
                 }
             }
 
-            return success_;
+            return success;
         }
 
         /// <summary>
@@ -1246,7 +1225,7 @@ namespace WMComms.ZenleDorAsciiProtocol
                     str = "";
                     for (i = 0; i < rxLen; ++i)
                     {
-                        byte val = (byte)rxBuf[i];
+                        byte val = rxBuf[i];
                         str = str + ("[" + val.ToString()) + "] ";
                     }
 
@@ -1273,45 +1252,41 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// <returns></returns>
         private unsafe bool WriteMessage(byte* data, int dataLength)
         {
-            bool loggingEnabled =true;
-
             int i;
             String str = null;
             String temp = null;
 
-            bool success_ = false;
-            int tries_ = 0;
+            bool success = false;
+            int tries = 0;
 
             // Loop bound <= 8 allows up to nine write attempts, with a 10 ms pause after each
             // failure.
-            for (tries_ = 0; tries_ <= 8; tries_++)
+            for (tries = 0; tries <= 8; tries++)
             {
-                success_ = this.mComPort.Write(data, dataLength);
+                success = this.mComPort.Write(data, dataLength);
 
                 // Back off a little and leave other processes a slot before retrying
                 // the write.
-                if (!success_)
+                if (!success)
                 {
                     Thread.Sleep(10);
                 }
 
                 // The write is attempted up to nine times before giving up.
-                if (success_)
+                if (success)
                 {
                     break;
                 }
             }
 
-            // logNetworkTraffic is compared with a local that is always true, so this is the same
-            // as testing the flag alone.
-            if (success_ && (this.logNetworkTraffic == loggingEnabled))
+            if (success && this.logNetworkTraffic)
             {
                 // Starting from null is fine here because string concatenation treats null as
                 // empty.
                 str = null;
                 for (i = 0; i < dataLength; ++i)
                 {
-                    byte val = (byte)data[i];
+                    byte val = data[i];
                     str = str + ("[" + val.ToString()) + "] ";
                 }
 
@@ -1320,7 +1295,7 @@ namespace WMComms.ZenleDorAsciiProtocol
                 this.logMessageDelegate(temp);
             }
 
-            return success_;
+            return success;
         }
 
         /// <summary>
@@ -1330,16 +1305,16 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// <param name="txLen">The length of the transmit message.</param>
         /// <param name="rxBuf">The unsafe recieve buffer pointer.</param>
         /// <param name="rxLen">The length of the expected response message.</param>
-        /// <param name="resonseHeader">The expected response header.</param> 
+        /// <param name="responseHeader">The expected response header.</param> 
         /// <returns>True of the send/receive was successful, false otherwise.</returns>
         private unsafe bool TrySendReceive(byte* txBuf, int txLen, byte* rxBuf,
-            int rxLen, int resonseHeader)
+            int rxLen, int responseHeader)
         {
             bool retVal = false;
 
             if (this.WriteMessage(txBuf, txLen))
             {
-                retVal = this.ReadResult(rxBuf, rxLen, resonseHeader);
+                retVal = this.ReadResult(rxBuf, rxLen, responseHeader);
             }
 
             return retVal;
@@ -1359,7 +1334,7 @@ namespace WMComms.ZenleDorAsciiProtocol
             String tempLRC = null;
             String tempCalcLRC = null;
 
-            bool passed_ = true;
+            bool passed = true;
 
             uCalcLRC = 0;
             // The received LRC is two ASCII hex characters at bufferPos and bufferPos + 1; the
@@ -1384,10 +1359,10 @@ namespace WMComms.ZenleDorAsciiProtocol
                 logMessageDelegate("LRC fail");
                 logMessageDelegate(tempLRC);
                 logMessageDelegate(tempCalcLRC);
-                passed_ = false;
+                passed = false;
             }
 
-            return passed_;
+            return passed;
         }
 
         /// <summary>
@@ -1481,10 +1456,8 @@ namespace WMComms.ZenleDorAsciiProtocol
 
 		    if (netStarters != null)
 		    {
-			    NetStarter ns = null;
-			    foreach (NetStarter ns_loopVariable in netStarters)
+			    foreach (NetStarter ns in netStarters)
 			    {
-				    ns = ns_loopVariable;
 				    if (ns.Address == address)
 				    {
 					    sFlagSet = ns.SixWireEnabled;
@@ -1516,12 +1489,10 @@ namespace WMComms.ZenleDorAsciiProtocol
 				    flcParameterFound = false;
 				    if (pGroup.ContainsFLC)
 				    {
-					    int fIndex;
 					    // FLCIndexList holds positions within the group's ParameterList, compared
 					    // against j, not global parameter numbers.
-					    foreach (int fIndex_loopVariable in pGroup.FLCIndexList)
+					    foreach (int fIndex in pGroup.FLCIndexList)
 					    {
-						    fIndex = fIndex_loopVariable;
 						    if (fIndex == j)
 						    {
 							    flcParameterFound = true;
