@@ -13,7 +13,7 @@ namespace WMComms.APBinary
 		///     Constructor for the ReadTextRequest class
 		/// </summary>
 		/// 
-		/// <param name="prmryAddrPntr">
+		/// <param name="primaryAddrPntr">
 		/// Pointer address for primary address table
 		/// </param>
 		/// 
@@ -35,13 +35,13 @@ namespace WMComms.APBinary
 		/// 
 		/// ***************************************************************************
 		/// 
-		public ReadTextRequest(int prmryAddrPntr,
+		public ReadTextRequest(int primaryAddrPntr,
 							   int suppIndex,
 							   int startReg,
 							   int secondaryAddrPntr,
 							   Encoding encoding)
 		{
-			primaryAddressPntr = prmryAddrPntr;
+			primaryAddressPntr = primaryAddrPntr;
 			supplementaryIndex = suppIndex;
 			// The starting line index is passed as startReg and exposed as StartingRegister; it is
 			// the same value under two names.

@@ -49,7 +49,7 @@ namespace WMComms.APBinary
     private string parameterNameToUpload;
     private int parameterDownloadIndex;
     private string parameterDownloadName;
-    private WMDatabase.ParameterSet paramsSetTemplate;
+    private WMDatabase.ParameterSet paramSetTemplate;
 
     internal ZenleDorBinary()
     {
@@ -80,7 +80,7 @@ namespace WMComms.APBinary
     {
       bool ret;
       string logMessage;
-      NetworkStatusEventArgs args1 = null, args2 = null;
+      NetworkStatusEventArgs errorArgs = null, statusArgs = null;
 
       logMessage = null;
       ret = false;
@@ -97,18 +97,18 @@ namespace WMComms.APBinary
         if(mComPort.OpenPort(portName, baudRate, 0, 0))
         {
           ret = true;
-          args2 = new NetworkStatusEventArgs(CommsMode.Online);
-          this.raise_NetworkStatusEvent(this, args2);
+          statusArgs = new NetworkStatusEventArgs(CommsMode.Online);
+          this.raise_NetworkStatusEvent(this, statusArgs);
 
           commsMode = CommsMode.Online;
         }
         else
         {
-          args1 = new NetworkStatusEventArgs(CommsMode.Offline, CommsErrorType.ErrorType_COMM_INIT, CommsErrorOutput.ErrorOutput_COMM_DLG);
+          errorArgs = new NetworkStatusEventArgs(CommsMode.Offline, CommsErrorType.ErrorType_COMM_INIT, CommsErrorOutput.ErrorOutput_COMM_DLG);
           logMessage = getMessageDelegate.Invoke("log_com_port_message");
           logMessage = logMessage.Replace("[comx]", portName); 
-          args1.ErrorMessage = logMessage;
-          this.raise_NetworkStatusEvent(this, args1);
+          errorArgs.ErrorMessage = logMessage;
+          this.raise_NetworkStatusEvent(this, errorArgs);
         }
       }
       //both simulation mode and off-line modes are treated the same for this protocol
@@ -126,8 +126,8 @@ namespace WMComms.APBinary
           serialThread.Abort();
           serialThread = null;
         }
-        args2 = new NetworkStatusEventArgs(CommsMode.Simulation);
-        this.raise_NetworkStatusEvent(this, args2);
+        statusArgs = new NetworkStatusEventArgs(CommsMode.Simulation);
+        this.raise_NetworkStatusEvent(this, statusArgs);
         // Reports the attached starter as disconnected after the network status event.
         if(netStarter != null)
         {
@@ -255,7 +255,7 @@ namespace WMComms.APBinary
     {
       // The template is stored outside the lock; only the request flag and the limit flag are set
       // under it.
-      paramsSetTemplate = psTemplate;
+      paramSetTemplate = psTemplate;
 
       Monitor.Enter(requestLock);
       checkParamDownloadLimits = checkParamLimits;
@@ -351,7 +351,7 @@ namespace WMComms.APBinary
     public void PollStarter(NetStarterInfo netStarterInfo)
     {
       string message = null;
-      NetworkStatusEventArgs formArgs = null;
+      NetworkStatusEventArgs errorArgs = null;
 
       // Only address 20 gets a connect request; for any other address an error is reported only
       // while no starter is attached.
@@ -383,8 +383,8 @@ namespace WMComms.APBinary
         message = this.getMessageDelegate.Invoke("log_apbinary_address_message");
         message = message.Replace("[aa]", netStarterInfo.Address.ToString());
         logMessageDelegate.Invoke(message);
-        formArgs = new NetworkStatusEventArgs(CommsMode.Simulation, CommsErrorType.ErrorType_NOT_BINARY, CommsErrorOutput.ErrorOutput_NOT_BINARY);
-        raise_NetworkStatusEvent(this, formArgs);
+        errorArgs = new NetworkStatusEventArgs(CommsMode.Simulation, CommsErrorType.ErrorType_NOT_BINARY, CommsErrorOutput.ErrorOutput_NOT_BINARY);
+        raise_NetworkStatusEvent(this, errorArgs);
       }
     }
 
@@ -622,8 +622,8 @@ namespace WMComms.APBinary
     /// <summary>
     /// Calculates the LRC byte as the 2's complement of the binary sum of all the given bytes
     /// </summary>
-    /// <param name="Buffer">Array of bytes</param>
-    /// <param name="NumBytes">The length of the byte array</param>
+    /// <param name="buffer">Array of bytes</param>
+    /// <param name="numBytes">The length of the byte array</param>
     /// <returns>The calculated LRC value</returns>
     private unsafe static byte CalcBinaryLRC(byte* buffer, int numBytes)
     {
@@ -635,12 +635,11 @@ namespace WMComms.APBinary
 
       for(int i= 0; i < numBytes; i++)
       {
-        sum += (byte)(*(buffer+i));
+        sum += *(buffer+i);
       }
       sum = 256 - (sum & 0xFF); // keep lower 8 bits only
 
-      byte lrc = (byte)sum;
-      return (lrc);
+      return (byte)sum;
     }
 
     /// <summary>
@@ -668,13 +667,13 @@ namespace WMComms.APBinary
       int txLen, 
       byte* rxBuf, 
       int rxLen, 
-      int resonseHeader)
+      int responseHeader)
     {
       string logMessage = null;
       bool ret;
       StarterStateChangeEventArgs args = null;
       int sentMsgCnt, i;
-      string receivedMsg = null;
+      string failMessage = null;
       string lanSendMsgTemplate = null;
       string sendMsg = null;
 
@@ -699,7 +698,7 @@ namespace WMComms.APBinary
         {
           for(sentMsgCnt = 0; sentMsgCnt < txLen; sentMsgCnt++)
           {
-            logMessage += "[" + *(byte*)(txBuf + sentMsgCnt) + "] ";
+            logMessage += "[" + *(txBuf + sentMsgCnt) + "] ";
           }          
           lanSendMsgTemplate= getMessageDelegate.Invoke("log_sent_message");
           sendMsg= lanSendMsgTemplate.Replace("[mm]", logMessage);
@@ -710,7 +709,7 @@ namespace WMComms.APBinary
         // once more, to take up late bytes, and the request is sent again when an attempt is left.
         for(i= 0; i <= maxRetryCount; i++)
         {
-          ret = ReadResult(rxBuf, rxLen, resonseHeader);
+          ret = ReadResult(rxBuf, rxLen, responseHeader);
           if(!ret)
           {
             logMessageDelegate.Invoke(getMessageDelegate.Invoke("log_no_response"));
@@ -720,14 +719,14 @@ namespace WMComms.APBinary
               logMessage = "";
               for(sentMsgCnt = 0; sentMsgCnt < txLen; sentMsgCnt++)
               {
-                logMessage += "[" + *(byte*)(txBuf + sentMsgCnt) + "] ";
+                logMessage += "[" + *(txBuf + sentMsgCnt) + "] ";
               }          
               lanSendMsgTemplate= getMessageDelegate.Invoke("log_sent_message");
               sendMsg= lanSendMsgTemplate.Replace("[mm]", logMessage);
               logMessageDelegate.Invoke(sendMsg);
             }
             Thread.Sleep(10);
-            ReadResult(rxBuf, rxLen, resonseHeader);
+            ReadResult(rxBuf, rxLen, responseHeader);
             if(i < maxRetryCount)
               WriteMessage(txBuf, txLen);
           }
@@ -744,8 +743,8 @@ namespace WMComms.APBinary
       {
         if(netStarter.StarterState != StarterStatus.Disconnected)
         {
-          receivedMsg = this.getMessageDelegate.Invoke("log_comms_fail");
-          this.logMessageDelegate.Invoke(receivedMsg);
+          failMessage = this.getMessageDelegate.Invoke("log_comms_fail");
+          this.logMessageDelegate.Invoke(failMessage);
           args = new StarterStateChangeEventArgs();
           args.Address = 20;
           args.ModelNumberAvailable = true;
@@ -787,7 +786,7 @@ namespace WMComms.APBinary
     /// </summary>
     private unsafe bool ReadResult(byte* readBuffer, int readLength, int responseHeader)
     {
-      int errorResponseLen = 0;
+      int headerLength = 0;
       int readCnt;
       bool ret = false;
       int bufferCapacity = readLength;
@@ -798,10 +797,10 @@ namespace WMComms.APBinary
       string lanReceiveTemplate = null;
       string receiveMsg = null;
 
-      errorResponseLen = 0;
+      headerLength = 0;
       ok = true;
 
-      // Read error response length and start of response
+      // Read the header and length that start a variable response
       if(responseHeader == 29)
       {
         //read from buffer
@@ -812,7 +811,7 @@ namespace WMComms.APBinary
           {
             for(i= 0; i < 2; i++)
             {
-              receivedMsg += "[" + *(byte*)(readBuffer + i) + "] ";
+              receivedMsg += "[" + *(readBuffer + i) + "] ";
             }          
             lanReceiveTemplate= getMessageDelegate.Invoke("log_received_message");
             receiveMsg= lanReceiveTemplate.Replace("[mm]", receivedMsg);
@@ -826,10 +825,10 @@ namespace WMComms.APBinary
             // trailing LRC byte; for example a length byte of 6 reads 7 more bytes, for a frame of
             // 9 bytes in all.
             readLength= *(readBuffer + 1) + 1;
-            errorResponseLen = 2;
+            headerLength = 2;
             // Rejects a length that would run past the caller's buffer, since the length comes
             // from the starter and the read writes through a raw pointer.
-            if(readLength + errorResponseLen > bufferCapacity)
+            if(readLength + headerLength > bufferCapacity)
             {
               ok = false;
               logMessageDelegate.Invoke("Invalid response length from starter. Length = " + *(readBuffer + 1));
@@ -859,14 +858,14 @@ namespace WMComms.APBinary
       // The second read lands after the two header bytes when they were read first, so the whole
       // frame stays contiguous in the buffer.
       if(ok)
-      if(mComPort.Read(readBuffer + errorResponseLen, readLength))
+      if(mComPort.Read(readBuffer + headerLength, readLength))
       {
         receivedMsg = "";
         if(this.logNetworkTraffic)
         {
-          for(i= 0; i < readLength + errorResponseLen; i++)
+          for(i= 0; i < readLength + headerLength; i++)
           {
-            receivedMsg += "[" + *(byte*)(readBuffer + i) + "] ";
+            receivedMsg += "[" + *(readBuffer + i) + "] ";
           }          
           lanReceiveTemplate= getMessageDelegate.Invoke("log_received_message");
           receiveMsg= lanReceiveTemplate.Replace("[mm]", receivedMsg);
@@ -876,11 +875,11 @@ namespace WMComms.APBinary
         // The LRC check is skipped when the expected length is 2, so such frames are accepted on
         // header alone. The LRC covers every byte before the last, including the two header bytes
         // when they were read first.
-        if(CalcBinaryLRC(readBuffer, readLength + errorResponseLen - 1) != *(readBuffer + readLength + errorResponseLen - 1) && readLength != 2)
+        if(CalcBinaryLRC(readBuffer, readLength + headerLength - 1) != *(readBuffer + readLength + headerLength - 1) && readLength != 2)
         {
           logMessageDelegate.Invoke("LRC Fail");
-          logMessageDelegate.Invoke("Expected " + CalcBinaryLRC(readBuffer, readLength + errorResponseLen - 1));
-          logMessageDelegate.Invoke("Received " + *(readBuffer + readLength + errorResponseLen - 1));
+          logMessageDelegate.Invoke("Expected " + CalcBinaryLRC(readBuffer, readLength + headerLength - 1));
+          logMessageDelegate.Invoke("Received " + *(readBuffer + readLength + headerLength - 1));
         }
         else if(*readBuffer == responseHeader)
         {
@@ -924,11 +923,9 @@ namespace WMComms.APBinary
 
     private void CheckSerialThread()
     {
-      ThreadStart ts = null;
       if(serialThread == null)
       {
-        ts= new ThreadStart(this.SerialWorker);
-        serialThread = new Thread(ts);
+        serialThread = new Thread(new ThreadStart(this.SerialWorker));
         serialThread.Start();
       }
     }
@@ -976,7 +973,7 @@ namespace WMComms.APBinary
           case SerialRequest.CancelParamWrite:
             break;
           case SerialRequest.ReadParameters:
-            ReadParameterSet(paramsSetTemplate);
+            ReadParameterSet(paramSetTemplate);
             break;
           case SerialRequest.CancelParamRead:
             break;
