@@ -1035,21 +1035,21 @@ namespace WMComms.ModbusProtocol
     }
 
     /// <summary>
-    /// Checks a received frame's Modbus CRC-16. bufferPos is the length of the data that the CRC
-    /// covers, and the two CRC bytes are read from bufferPos and bufferPos + 1, low byte first. The
-    /// buffer must therefore hold at least bufferPos + 2 bytes.
+    /// Checks a received frame's Modbus CRC-16 over its first dataLength bytes; the two CRC bytes
+    /// are read from dataLength and dataLength + 1, low byte first. The buffer must therefore hold
+    /// at least dataLength + 2 bytes.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    private unsafe bool CheckCRC(byte* buffer, int bufferPos)
+    private unsafe bool CheckCRC(byte* buffer, int dataLength)
     {
       bool result = true;
-      uint networkCrc = buffer[bufferPos];
-      networkCrc = networkCrc | ((uint)buffer[bufferPos + 1] << 8);
+      int networkCrc = buffer[dataLength];
+      networkCrc = networkCrc | (buffer[dataLength + 1] << 8);
 
       // This uses the same reflected polynomial (0xA001) and 0xFFFF seed as CalcCRC. If either one
       // changes on its own, every reply will fail the check.
       int crc = 0xFFFF;
-      for (int i = 0; i < bufferPos; i++)
+      for (int i = 0; i < dataLength; i++)
       {
         crc = crc ^ buffer[i];
         for (int bit = 0; bit < 8; bit++)
@@ -1065,7 +1065,7 @@ namespace WMComms.ModbusProtocol
         }
       }
 
-      if ((int)networkCrc != crc)
+      if (networkCrc != crc)
       {
         logMessageDelegate("CRC fail! Network CRC = " + networkCrc.ToString() + ". Expected CRC = " + crc.ToString() + ".");
         result = false;
