@@ -341,13 +341,8 @@ namespace WMComms
 
             //Calculate total number of params to download
             NumDownloadParams = 0;
-            ParamGroupRecord[] pGroups;
-            ParamGroupRecord pGroup;
-
-            pGroups = ss.ParamSet.ParameterGroups;
-            foreach (ParamGroupRecord pGroup1 in pGroups)
+            foreach (ParamGroupRecord pGroup in ss.ParamSet.ParameterGroups)
             {
-                pGroup = pGroup1;
                 // The total sets how many 20 ms ticks the download lasts; 50 parameters take about
                 // 1 second.
                 NumDownloadParams += pGroup.ParameterList.Length;
@@ -416,14 +411,8 @@ namespace WMComms
             NumUploadParams = 0;
             ParamUploadCntr = 0;
 
-            ParamGroupRecord[] pGroups;
-            ParamGroupRecord pGroup;
-
-            pGroups = ps.ParameterGroups;
-            
-            foreach (ParamGroupRecord pGroup1 in pGroups)
+            foreach (ParamGroupRecord pGroup in ps.ParameterGroups)
             {
-                pGroup = pGroup1;
                 NumUploadParams += pGroup.ParameterList.Length;
             }
 
@@ -470,10 +459,6 @@ namespace WMComms
                                             int starterAddress)
         {
             ParamUploadEventArgs paramUploadEventArgs;
-            ParamGroupRecord[] pGroups;
-            ParamGroupRecord pGroup;
-            ParameterRecord[] params1;
-            ParameterRecord param;
             int totalParams = 0;
 
             SimStarter ss;
@@ -489,10 +474,8 @@ namespace WMComms
             //Update the param we want to update 
             if (ss != null)
             {
-                pGroups = ss.ParamSet.ParameterGroups;
-                foreach (ParamGroupRecord pGroup1 in pGroups)
+                foreach (ParamGroupRecord pGroup in ss.ParamSet.ParameterGroups)
                 {
-                    pGroup = pGroup1;
                     totalParams += pGroup.ParameterList.Length;
                     // Groups are skipped until the running total of parameters reaches
                     // parameterIndex, for example index 12 with groups of 10 and 8 starts the name
@@ -500,10 +483,8 @@ namespace WMComms
                     // name.
                     if (totalParams >= parameterIndex)
                     {
-                        params1 = pGroup.ParameterList;
-                        foreach (ParameterRecord param1 in params1)
+                        foreach (ParameterRecord param in pGroup.ParameterList)
                         {
-                            param = param1;
                             // Matching is by name only, so every parameter in the searched groups
                             // with this name gets the new value.
                             if (param.Name == parameterName)
@@ -1162,8 +1143,6 @@ namespace WMComms
             //This function is used to return a sim starter object from the simStarter
             //list.
 
-            SimStarter starter;
-            starter = null;
             SimStarter retStarter;
             retStarter = null;
 
@@ -1171,10 +1150,8 @@ namespace WMComms
             {
                 // The whole list is always scanned, so if an address appeared twice the last match
                 // would be returned.
-                foreach (SimStarter tempStarter in simStarters)
+                foreach (SimStarter starter in simStarters)
                 {
-                    starter = tempStarter;
-
                     if (starter.Address == address)
                     {
                         retStarter = starter;
@@ -1199,8 +1176,8 @@ namespace WMComms
             StarterStateChangeEventArgs stateChange;
             stateChange = null;
 
-            StarterStateChangeEventArgs stateChange2;
-            stateChange2 = null;
+            StarterStateChangeEventArgs activeStateChange;
+            activeStateChange = null;
 
             //Increase the counter to allow us to raise events to the host
             if (liveDataCntr >= 4 && (activeStarter != null))
@@ -1233,7 +1210,7 @@ namespace WMComms
                 if (activeStarter.State != activeStarter.LastState)
                 {
                     
-                    stateChange2 = new StarterStateChangeEventArgs();
+                    activeStateChange = new StarterStateChangeEventArgs();
                     
                     // Only an off-to-running change of the active starter raises a state event,
                     // and it reports flying; other changes show up only as StateChanged in live
@@ -1242,11 +1219,11 @@ namespace WMComms
                         (activeStarter.State != StarterStatus.starter_off))
                     {
                         //Update the host on the state change of a flying starter.
-                        stateChange2.Address = activeStarter.Address;
-                        stateChange2.State = StarterStatus.starter_flying;
-                        stateChange2.ModelNumberAvailable = true;
+                        activeStateChange.Address = activeStarter.Address;
+                        activeStateChange.State = StarterStatus.starter_flying;
+                        activeStateChange.ModelNumberAvailable = true;
 
-                        raise_StateChangeEvent(this, stateChange2);
+                        raise_StateChangeEvent(this, activeStateChange);
                     }
 
                     // Updating LastState here means the slow poll will not report this same change
@@ -1280,7 +1257,7 @@ namespace WMComms
                     {
                         //Get a new SimStarter as current SimStarter in the list
                         //is the one we are flying.
-                        int numFlyingStars = 0;
+                        int skipCount = 0;
                         // The active starter is skipped because the fast path reports it; the loop
                         // stops after Count+1 steps if no other address is found.
                         while (simStarters[netPollIndex].Address == activeStarter.Address)
@@ -1294,8 +1271,8 @@ namespace WMComms
                             //Check to see if there are any other simulated starters in the network - we may have only one
                             //SimStarter in the network - in which case we don't want to endlessly loop looking for another
                             //starter type.
-                            numFlyingStars++;
-                            if (numFlyingStars > simStarters.Count)
+                            skipCount++;
+                            if (skipCount > simStarters.Count)
                             {
                                 break;
                             }
