@@ -85,8 +85,6 @@ namespace WMComms
             NetworkStatusEventArgs args = null;
             NetworkStatusEventArgs modeArgs = null;
 
-            args = null;
-
             // If offline mode selected (for simulation)
             // Start the simulation protocol
             if (mode == CommsMode.Offline)
@@ -200,11 +198,7 @@ namespace WMComms
         /// <returns>Array containing names of all available com ports</returns>
         public virtual string[] GetComPorts()
         {
-            string[] ports;
-            
-            ports = ManagedComPort.GetPortNames();
-
-            return ports;
+            return ManagedComPort.GetPortNames();
         }
 
         /// <summary>
@@ -214,7 +208,6 @@ namespace WMComms
         public virtual int[] GetBaudRates()
         {
             int[] baudRates = null;
-            int[] arrayResult = null;
 
             // Fixed list offered to the user; SetBaudRate does not check its argument against it.
             baudRates = new int[3];
@@ -223,9 +216,7 @@ namespace WMComms
             baudRates[1] = 19200;
             baudRates[2] = 38400;
 
-            arrayResult = baudRates;
-
-            return (arrayResult);
+            return (baudRates);
         }
 
         /// <summary>
@@ -291,7 +282,6 @@ namespace WMComms
         public virtual string[] GetProtocols()
         {
             string[] protocols = null;
-            string[] arrayResult = null;
 
             // The simulator name is left out on purpose: it is chosen only through
             // SetMode(Offline), never by the user.
@@ -300,9 +290,7 @@ namespace WMComms
             protocols[1] = ZenleDorASCII.ProtocolName;
             protocols[2] = WMComms.ModbusProtocol.Modbus.ProtocolName;
 
-            arrayResult = protocols;
-
-            return (arrayResult);
+            return (protocols);
         }
 
         /// <summary>

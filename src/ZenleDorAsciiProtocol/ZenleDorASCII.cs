@@ -194,13 +194,12 @@ namespace WMComms.ZenleDorAsciiProtocol
         /// <returns>A list of available baud rates.</returns>
         public virtual int[] GetBaudRates()
         {
-		    int[] numArray1 = new int[3];
+		    int[] baudRates = new int[3];
 		    // Hex for 9600, 19200 and 38400 baud.
-		    numArray1[0] = 0x2580;
-		    numArray1[1] = 0x4b00;
-		    numArray1[2] = 0x9600;
+		    baudRates[0] = 0x2580;
+		    baudRates[1] = 0x4b00;
+		    baudRates[2] = 0x9600;
 
-            int[] baudRates = numArray1;
             return baudRates;
         }
 
