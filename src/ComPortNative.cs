@@ -9,62 +9,62 @@ internal static class ComPortNative
 {
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-	public static extern void Sleep(uint _0);
+	public static extern void Sleep(uint milliseconds);
 
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void free(void* _0);
+	public static extern unsafe void free(void* memory);
 
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void* malloc(uint _0);
+	public static extern unsafe void* malloc(uint size);
 
 
 	[DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe int ReadFile(void* _0, void* _1, uint _2, uint* _3, [Out] _OVERLAPPED* _4);
+	public static extern unsafe int ReadFile(void* file, void* buffer, uint numBytesToRead, uint* numBytesRead, [Out] _OVERLAPPED* overlapped);
 
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-	public static extern unsafe int WriteFile(void* _0, void* _1, uint _2, uint* _3, [Out] _OVERLAPPED* _4);
+	public static extern unsafe int WriteFile(void* file, void* buffer, uint numBytesToWrite, uint* numBytesWritten, [Out] _OVERLAPPED* overlapped);
 
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void delete(void* _0);
+	public static extern unsafe void delete(void* memory);
 
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-	public static extern unsafe int CloseHandle(void* _0);
+	public static extern unsafe int CloseHandle(void* handle);
 
 
 	[DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe int SetCommTimeouts(void* _0, [Out] _COMMTIMEOUTS* _1);
+	public static extern unsafe int SetCommTimeouts(void* file, [Out] _COMMTIMEOUTS* timeouts);
 
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-	public static extern unsafe int SetCommState(void* _0, [In] _DCB* _1);
+	public static extern unsafe int SetCommState(void* file, [In] _DCB* dcb);
 
 
 	[DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe int GetCommState(void* _0, [Out] _DCB* _1);
+	public static extern unsafe int GetCommState(void* file, [Out] _DCB* dcb);
 
 
 	[DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void* CreateFileA(sbyte* _0, uint _1, uint _2, [In] _SECURITY_ATTRIBUTES* _3, uint _4, uint _5, [In] void* _6);
+	public static extern unsafe void* CreateFileA(sbyte* fileName, uint desiredAccess, uint shareMode, [In] _SECURITY_ATTRIBUTES* securityAttributes, uint creationDisposition, uint flagsAndAttributes, [In] void* templateFile);
 
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void* @new(uint _0);
+	public static extern unsafe void* @new(uint size);
 
 
 	[return: MarshalAs(UnmanagedType.U1)]
