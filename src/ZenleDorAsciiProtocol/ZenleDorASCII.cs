@@ -1113,7 +1113,7 @@ namespace WMComms.ZenleDorAsciiProtocol
             String error;
             int i;
             String str = null;
-            String str2 = null;
+            String logText = null;
 
             error = null;
 
@@ -1130,9 +1130,9 @@ namespace WMComms.ZenleDorAsciiProtocol
                         str = str + ("[" + val.ToString()) + "] ";
                     }
 
-                    str2 = getMessageDelegate("log_received_message"); 
-                    str2 = str2.Replace("[mm]", str);
-                    logMessageDelegate(str2);
+                    logText = getMessageDelegate("log_received_message"); 
+                    logText = logText.Replace("[mm]", str);
+                    logMessageDelegate(logText);
                 }
 
                 // A one-byte reply is a bare acknowledge or error code rather than a framed
@@ -1210,9 +1210,9 @@ namespace WMComms.ZenleDorAsciiProtocol
         private unsafe bool ReadSerialParameter(byte* txBuf, int txLen, byte* rxBuf, int rxLen)
         {
             int i;
-            String temp;
+            String logText;
             String str = null;
-            temp = null;
+            logText = null;
 
             bool retVal = false;
 
@@ -1228,9 +1228,9 @@ namespace WMComms.ZenleDorAsciiProtocol
                         str = str + ("[" + val.ToString()) + "] ";
                     }
 
-                    temp = getMessageDelegate("log_received_message"); 
-                    temp = temp.Replace("[mm]", str);
-                    this.logMessageDelegate(temp);
+                    logText = getMessageDelegate("log_received_message"); 
+                    logText = logText.Replace("[mm]", str);
+                    this.logMessageDelegate(logText);
                 }
 
                 // Only the LRC is checked here, not the header or ETX, so a reply of the right
@@ -1253,7 +1253,7 @@ namespace WMComms.ZenleDorAsciiProtocol
         {
             int i;
             String str = null;
-            String temp = null;
+            String logText = null;
 
             bool success = false;
             int tries = 0;
@@ -1289,9 +1289,9 @@ namespace WMComms.ZenleDorAsciiProtocol
                     str = str + ("[" + val.ToString()) + "] ";
                 }
 
-                temp = this.getMessageDelegate("log_sent_message");
-                temp = temp.Replace("[mm]", str);
-                this.logMessageDelegate(temp);
+                logText = this.getMessageDelegate("log_sent_message");
+                logText = logText.Replace("[mm]", str);
+                this.logMessageDelegate(logText);
             }
 
             return success;
