@@ -1056,11 +1056,11 @@ namespace WMComms.ZenleDorAsciiProtocol
 		    }
 
         }
-			    catch (Exception x)
+			    catch (Exception ex)
         {
                     // Runs on the serial worker thread, so this message box blocks that thread and
                     // with it all comms until it is closed.
-                    MessageBox.Show(x.Message);
+                    MessageBox.Show(ex.Message);
                 }
         }
 
